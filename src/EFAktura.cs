@@ -2103,7 +2103,7 @@ namespace InKsef2
                     v12 = TStawkaPodatku.zw;
                     break;
                 default:
-                    Console.WriteLine("błędna stawka vat " + vat + ", " + Config.vatK[vat].ToString());
+                    Console.WriteLine("błędna stawka vat " + vat + ", " + Ksef.d[vat].ToString());
                     break;
             }
             return v12;

@@ -463,23 +463,6 @@ namespace InKsef2
 
 
 
-        public class SessionInvoicex
-        {
-            public int OrdinalNumber { get; set; }
-            public string InvoiceNumber { get; set; }
-            public string KsefNumber { get; set; }
-            public string ReferenceNumber { get; set; }
-            public string InvoiceHash { get; set; }
-            public string InvoiceFileName { get; set; }
-            public DateTimeOffset? AcquisitionDate { get; set; }
-            public DateTimeOffset InvoicingDate { get; set; }
-            public DateTimeOffset? PermanentStorageDate { get; set; }
-            public Uri UpoDownloadUrl { get; set; }
-            public StatusInfo Status { get; set; }
-            public InvoicingMode InvoicingMode { get; set; }
-            public DateTimeOffset? UpoDownloadUrlExpirationDate { get; set; }
-        }
-
         public class StatusInfox
         {
             public int Code { get; set; }
@@ -571,7 +554,7 @@ namespace InKsef2
             public string ReferenceNumber { get; set; }
 
             [System.Text.Json.Serialization.JsonPropertyName("authenticationToken")]
-            public OperationToken AuthenticationToken { get; set; }
+            public KsefCode2.AuthenticationTokenInfo AuthenticationToken { get; set; }
         }
 
         public static class AuthenticationStatusCodeResponse

@@ -31,6 +31,7 @@ namespace InKsef2
         private Ksef.AuthorisationChallengeResponse Challenge;
         private int polacn;
         string polac = "";
+        bool offline = false;
         public KsefCode2(int polaczenie)
         {
             polac = $"{polaczenie}| ";
@@ -473,6 +474,13 @@ namespace InKsef2
             return sessionInvoiceList;
         }
 
+        public async Task<InKsef2.Models.SessionInvoice> WyslijFaktureOffLine(string program, int id)
+        {
+            offline = true;
+            var lista = await WyslijFakture(program, "d", id.ToString());
+            return lista.Last();
+        }
+
         /// <summary>
         /// Closes online session.
         /// </summary>
@@ -654,7 +662,8 @@ namespace InKsef2
                 InvoiceSize = invoiceMetadata.FileSize,
                 EncryptedInvoiceHash = encryptedInvoiceMetadata.HashSHA,
                 EncryptedInvoiceSize = encryptedInvoiceMetadata.FileSize,
-                EncryptedInvoiceContent = Convert.ToBase64String(encryptedInvoice)
+                EncryptedInvoiceContent = Convert.ToBase64String(encryptedInvoice),
+                OfflineMode = offline
             };
 
             // 2️⃣ Wywołanie /sessions/online z invoicePayload
@@ -1313,7 +1322,7 @@ namespace InKsef2
                     wzd.ToSql() + "," + fa.Naglowek.DataWytworzeniaFa.ObjToDateTime().ToSql() + "," +
                     fa.Fa.P_15.ObjToDecimal().ToSql() + "," + (q).ToSql() + "," +
                     fa.Podmiot1.DaneIdentyfikacyjne.Nazwa.ToSql() + "," + fa.Podmiot1.DaneIdentyfikacyjne.NIP.ToSql() + "," + fakturaXml.ToSql() + ")";
-                int id0 = b.WriteLocalNQ(sql, true);
+                int id0 = b.WriteLocalNQ(sql, true, false);
            
                 sql = $"insert dokksefVat (idd,wara,vara,warb,varb,warc,varc,ward,vard,ware,vare,warz,war0,waro)values" +
                     $"({id0},{fa.Fa.P_13_1.ObjToDecimal().ToSql()},{fa.Fa.P_14_1.ObjToDecimal().ToSql()},{fa.Fa.P_13_2.ObjToDecimal().ToSql()},{fa.Fa.P_14_2.ObjToDecimal().ToSql()}," +

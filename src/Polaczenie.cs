@@ -99,7 +99,7 @@ namespace InKsef2
 				if (skom == "OffLine" && ss == "o")
 				{
                     Console.WriteLine(polac + skom);
-					KsefCode kc3 = new KsefCode(polacn);
+					KsefCode2 kc3 = new KsefCode2(polacn);
 					var ffpwz = kc3.WyslijFaktureOffLine(s, StringExtensions.ToInt(listnewitem.Split("|")[3])).GetAwaiter().GetResult();
 					if (ffpwz.Status.Code != 200)
 					{
@@ -115,7 +115,7 @@ namespace InKsef2
 					if ((ss == "D") || (ss == "F"))
 					{
 						EFaktura ef = new EFaktura();
-						var ff = ef.RobEFaktureXml(s, ss, StringExtensions.ToInt0(ss2)).GetAwaiter().GetResult();
+						var ff = ef.RobEFaktureXml(s, ss, StringExtensions.ToInt0(ss2), true).GetAwaiter().GetResult();
 						if (ff.Errors.Count > 0)
 						{
 							st.WriteLine(polac + "error|" + string.Join("'", ff.Errors) + "\r\n");
