@@ -469,7 +469,7 @@ namespace InKsef2
                 {
                     dokumentds = ds.Tables["zamowieds"].Rows[0];
                 }
-                DataRow faktor = ds.Tables["faktor"].Rows[0];
+                DataRow faktor = ds.Tables["faktor"].AsEnumerable().FirstOrDefault();
                 DataRow banki = ds.Tables["banki"].Rows[0];
                 DataRow zamowie = ds.Tables["zamowie"].Rows[0];
                 DataRow raport = ds.Tables["raport"].Rows[0];

@@ -112,7 +112,7 @@ namespace InKsef2.Models
         public string P_1M;
         public string P_2;
         [XmlElement("WZ")] public string[] WZ;
-        [XmlElement("P_6", typeof(DateTime), DataType = "date")] public object Item;
+        [XmlElement("P_6", DataType = "date")] public DateTime? Item;
         public decimal? P_13_1;
         public decimal? P_14_1;
         public decimal? P_13_2;
@@ -138,6 +138,7 @@ namespace InKsef2.Models
         public FakturaFARozliczenie Rozliczenie;
         public FakturaFAPlatnosc Platnosc;
         public FakturaFAWarunkiTransakcji WarunkiTransakcji;
+        public bool ItemSpecified => Item != null;
         public bool P_13_1Specified => P_13_1 != null;
         public bool P_14_1Specified => P_14_1 != null;
         public bool P_13_2Specified => P_13_2 != null;

@@ -11,7 +11,7 @@ namespace InKsef2.Tests;
 public sealed class Srodowisko : IDisposable
 {
     public const string NipSprzedawcy = "5260250274";
-    public const string NipNabywcy = "7010002137";
+    public const string NipNabywcy = "1219812874";
     public const string TokenSprzedawcy = "20261214-EC-1A2B3C|nip-" + NipSprzedawcy + "|a1b2c3d4e5f6";
     public const string TokenNabywcy = "20261214-EC-4D5E6F|nip-" + NipNabywcy + "|f6e5d4c3b2a1";
 
