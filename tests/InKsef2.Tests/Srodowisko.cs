@@ -103,6 +103,10 @@ public sealed class Srodowisko : IDisposable
         return t;
     }
 
+    // What the KSeF stand-in holds: accessTokens, authentications, invoices.
+    public System.Text.Json.JsonElement Stan() =>
+        System.Text.Json.JsonDocument.Parse(new HttpClient().GetStringAsync(KsefUrl + "/stub/state").Result).RootElement;
+
     public void Dispose()
     {
         foreach (var p in new[] { ksef, mariadb })
