@@ -143,11 +143,7 @@ namespace InKsef2
                             cryptoStream.CopyTo(ms);
 
                             var dss = new DataSet();
-                            var sqlt = "SELECT    MIN(ind_typ) AS ind_typ,   pasek ,coalesce(nazw_mat,'') nazw_mat FROM ( SELECT ind_typ, pasek,nazw_mat FROM sltowarow    UNION ALL   SELECT ind_typ, pasek,'------' as nazw_mat FROM paski_aliasy) x GROUP BY trim(pasek);";
-
-                            b.FillLocal(dss, "paski", sqlt);
-                            paski = new Dictionary<string, string>();
-                            paski = dss.Tables["paski"].AsEnumerable().ToDictionary(row => row.Field<string>("pasek").Trim(), row => row.Field<string>("ind_typ").Trim()+"\t"+ row.Field<string>("nazw_mat").Trim());
+                            WczytajPaski(dss);
 
 
                             ms.Position = 0;
@@ -191,6 +187,15 @@ namespace InKsef2
                     }
                 }
             }
+        }
+
+        void WczytajPaski(DataSet dss)
+        {
+            var sqlt = "SELECT    MIN(ind_typ) AS ind_typ,   pasek ,coalesce(nazw_mat,'') nazw_mat FROM ( SELECT ind_typ, pasek,nazw_mat FROM sltowarow    UNION ALL   SELECT ind_typ, pasek,'------' as nazw_mat FROM paski_aliasy) x GROUP BY trim(pasek);";
+
+            b.FillLocal(dss, "paski", sqlt);
+            paski = new Dictionary<string, string>();
+            paski = dss.Tables["paski"].AsEnumerable().ToDictionary(row => row.Field<string>("pasek").Trim(), row => row.Field<string>("ind_typ").Trim()+"\t"+ row.Field<string>("nazw_mat").Trim());
         }
 
         /// <summary>
@@ -1211,6 +1216,8 @@ namespace InKsef2
                     }
                     pageOffset++;
                 }
+                if (pagedInvoice.Status == null)
+                    pagedInvoice.Status = new StatusInfo { Code = 200, Description = $"Znaleziono {pagedInvoice.Invoices.Count} faktur" };
                 return pagedInvoice;
             }
             // Normalne wczytanie zakup
@@ -1237,6 +1244,7 @@ namespace InKsef2
             await Polaczenie.Syslog($"{polac} Do pobrania: {invoicesCount}");           
             
             // c) dla każdej faktury z listy po wczytaniu z ksef pobierz treść xml
+            WczytajPaski(ds);
             var ii = 1; // licznik pobranych
             foreach (var invoice in pagedInvoices.Invoices)
             {

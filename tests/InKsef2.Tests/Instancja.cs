@@ -15,11 +15,11 @@ public sealed class Instancja : IDisposable
 
     public string Wyjscie { get { lock (wyjscie) return wyjscie.ToString(); } }
 
-    public static Dictionary<string, string> Ustawienia(Srodowisko s, string baza, string nip = Srodowisko.NipSprzedawcy, string token = Srodowisko.TokenSprzedawcy) => new()
+    public static Dictionary<string, string> Ustawienia(Srodowisko s, string baza, string nip = Srodowisko.NipSprzedawcy, string token = null) => new()
     {
         ["Root/PORT"] = Srodowisko.WolnyPort().ToString(),
         ["Root/ksefBaseUrl"] = s.KsefUrl,
-        ["Root/tokenKsef"] = token,
+        ["Root/tokenKsef"] = token ?? Srodowisko.Token(nip),
         ["Root/nip"] = nip,
         ["Firma/NipFirmy"] = nip,
         ["Root/ConnString"] = baza == null ? "" : s.Polaczenie(baza),

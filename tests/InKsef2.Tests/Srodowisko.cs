@@ -12,8 +12,9 @@ public sealed class Srodowisko : IDisposable
 {
     public const string NipSprzedawcy = "5260250274";
     public const string NipNabywcy = "1219812874";
-    public const string TokenSprzedawcy = "20261214-EC-1A2B3C|nip-" + NipSprzedawcy + "|a1b2c3d4e5f6";
-    public const string TokenNabywcy = "20261214-EC-4D5E6F|nip-" + NipNabywcy + "|f6e5d4c3b2a1";
+    // Buyers of the purchase tests, each with its own KSeF token.
+    public static readonly string[] NipyZakupu = { "7010002137", "9512345672", "8567346215" };
+    public static string Token(string nip) => $"20261214-EC-{nip[..6]}|nip-{nip}|sekret{nip[6..]}";
 
     public string Repo { get; }
     public string KsefUrl { get; }
@@ -38,7 +39,7 @@ public sealed class Srodowisko : IDisposable
         int port = WolnyPort();
         KsefUrl = $"http://127.0.0.1:{port}";
         var cfg = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-        ksef = Uruchom("dotnet", $"{Repo}/stubs/ksef/bin/{cfg}/net10.0/KsefStub.dll --port {port} --token \"{TokenSprzedawcy}\" --token \"{TokenNabywcy}\"");
+        ksef = Uruchom("dotnet", $"{Repo}/stubs/ksef/bin/{cfg}/net10.0/KsefStub.dll --port {port} {string.Join(" ", NipyZakupu.Append(NipSprzedawcy).Append(NipNabywcy).Select(n => $"--token \"{Token(n)}\""))}");
         Czekaj(() => new HttpClient().GetStringAsync(KsefUrl + "/v2/security/public-key-certificates").Wait());
     }
 

@@ -26,7 +26,7 @@ public class StartTests(Srodowisko s)
     [Fact]
     public void TokenInnegoNipuZatrzymujeProgram()
     {
-        var ini = Instancja.Ustawienia(s, null, token: Srodowisko.TokenNabywcy);
+        var ini = Instancja.Ustawienia(s, null, token: Srodowisko.Token(Srodowisko.NipNabywcy));
         using var p = new Instancja(s, ini, czekaj: false);
         Assert.True(p.Zakonczony);
         Assert.Contains("Błędny nip lub token", p.Wyjscie);

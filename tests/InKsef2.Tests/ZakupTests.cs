@@ -1,0 +1,97 @@
+namespace InKsef2.Tests;
+
+[Collection("Ksef")]
+public class ZakupTests(Srodowisko s)
+{
+    // The seller sends invoice `numer` to the buyer `nip` (J4) and keeps running; returns its KSeF number.
+    (Instancja, string) Sprzedaj(string nip, string numer)
+    {
+        var baza = s.NowaBaza("remscan");
+        Dane.RemscanD(s, baza, 50, numer);
+        s.Wykonaj(baza, "UPDATE kontrahenci SET nip=@nip", ("@nip", nip));
+        var p = new Instancja(s, Instancja.Ustawienia(s, baza));
+        Assert.Contains("OK|", p.Wyslij("SendFaktId|remscan|d|50"));
+        return (p, (string)s.Zapytaj(baza, "select KsefeNumber from ksef where idd=50").Rows[0][0]);
+    }
+
+    // A buyer's database that knows the seller and the first line's barcode.
+    string BazaNabywcy()
+    {
+        var baza = s.NowaBaza("remscan");
+        s.Wykonaj(baza, @"INSERT INTO kontrahenci (kod, nip, kto) VALUES (5, @nip, 'Firma Testowa');
+INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Śruba zakupowa', '5901234123457');", ("@nip", Srodowisko.NipSprzedawcy));
+        return baza;
+    }
+
+    void SprawdzZapis(string baza, string ksefNr, string numer)
+    {
+        var d = s.Zapytaj(baza, "select * from dokksef").Rows[0];
+        Assert.Equal(ksefNr, d["ksef"]);
+        Assert.Equal(numer, d["dokument"]);
+        Assert.Equal(5, d["kod"]);
+        Assert.Equal(Srodowisko.NipSprzedawcy, d["nip"]);
+        Assert.StartsWith("Firma Testowa", (string)d["nazwa"]);
+        Assert.Equal(177.00m, d["kwota"]);
+        Assert.Equal(150.00m, d["kwotan"]);
+        Assert.Contains(numer, (string)d["xml"]);
+        var v = s.Zapytaj(baza, "select * from dokksefVat").Rows[0];
+        Assert.Equal((d["id"], 100.00m, 23.00m, 50.00m, 4.00m), (v["idd"], v["wara"], v["vara"], v["warb"], v["varb"]));
+        var o = s.Zapytaj(baza, "select * from obrotyksef order by NrWierszaFa");
+        Assert.Equal(2, o.Rows.Count);
+        Assert.Equal(("IDX-7", "Śruba zakupowa", "5901234123457"), (o.Rows[0]["ind_typ"], o.Rows[0]["nazw_mat"], o.Rows[0]["GTIN"]));
+        Assert.Equal(("------", "------"), (o.Rows[1]["ind_typ"], o.Rows[1]["nazw_mat"]));
+    }
+
+    [Fact]
+    public void GetFaktZapisujeFakturyZakupu()
+    {
+        string nip = Srodowisko.NipyZakupu[0], numer = "FV 50/J6";
+        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
+        sprzedawca.Dispose();
+        var baza = BazaNabywcy();
+        using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
+        p.Wyslij("GetFakt|x|x|0");
+        SprawdzZapis(baza, ksefNr, numer);
+        Assert.Contains("Nie było nowych faktur", p.Wyslij("GetFakt|x|x|0"));
+    }
+
+    [Fact]
+    public void GetFaktListujeSprzedaz()
+    {
+        var (sprzedawca, ksefNr) = Sprzedaj(Srodowisko.NipyZakupu[0], "FV 51/J7");
+        using (sprzedawca)
+        {
+            var odp = sprzedawca.Wyslij("GetFakt|x|x|1");
+            Assert.Contains("OK| [", odp);
+            Assert.Contains($"\"KsefNumber\":\"{ksefNr}\"", odp);
+            Assert.Contains("\"InvoiceNumber\":\"FV 51/J7\"", odp);
+        }
+    }
+
+    [Fact]
+    public void GetFaktsPobieraEksport()
+    {
+        string nip = Srodowisko.NipyZakupu[1], numer = "FV 52/J8";
+        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
+        sprzedawca.Dispose();
+        var baza = BazaNabywcy();
+        using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
+        Assert.Contains("error|400|", p.Wyslij("GetFakts|x|-200|1"));
+        Assert.Contains("OK| Wczytano:1 faktur", p.Wyslij("GetFakts|x|-5|1"));
+        SprawdzZapis(baza, ksefNr, numer);
+    }
+
+    [Fact]
+    public void AutozakupPobieraSam()
+    {
+        string nip = Srodowisko.NipyZakupu[2], numer = "FV 53/J9";
+        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
+        sprzedawca.Dispose();
+        var baza = BazaNabywcy();
+        var ini = Instancja.Ustawienia(s, baza, nip);
+        ini["Root/autozakup"] = "Tak";
+        using var p = new Instancja(s, ini);
+        p.Czekaj(() => s.Zapytaj(baza, "select * from obrotyksef").Rows.Count == 2, 90);
+        SprawdzZapis(baza, ksefNr, numer);
+    }
+}
