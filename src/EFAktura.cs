@@ -292,10 +292,10 @@ namespace InKsef2
                 }
             }
 
-            // This requires dokumentK, so it fails for a document that is not a correction.
+            // A correction takes its documents from dokumentK, any other invoice those linked by idf.
             // DataSet table lookup ignores case when names are unique, so "dokumentk" finds
             // "dokumentK".
-            string idd2 = string.Join(",", ds.Tables["dokumentk"].AsEnumerable().Select(x => x["id"]));
+            string idd2 = ds.Tables["dokumentk"] == null ? $"select id from dokument where idf={id}" : string.Join(",", ds.Tables["dokumentk"].AsEnumerable().Select(x => x["id"]));
 
             z = $"select id from faktury where id={id}";
             b.FillLocal(ds, "zamowie", z);

@@ -43,4 +43,106 @@ public class FakturaTests(Srodowisko s)
         Assert.Equal("61109010140000071219812874", W(x, "NrRB"));
         Assert.Equal(DateTime.Today.AddDays(14).ToString("yyyy-MM-dd"), W(x, "Termin"));
     }
+
+    static readonly string Dzis = DateTime.Today.ToString("yyyy-MM-dd");
+
+    // Starts the program with the ini, sends the line, checks there is no error and gives the XML.
+    XDocument Odpowiedz(Dictionary<string, string> ini, string linia)
+    {
+        using var p = new Instancja(s, ini);
+        var odp = p.Wyslij(linia);
+        Assert.False(odp.Contains("error|"), odp + p.Wyjscie);
+        return Xml(odp);
+    }
+
+    static void Pola(XContainer x, params (string, string)[] pola)
+    {
+        foreach (var (n, v) in pola) Assert.Equal(v, W(x, n));
+    }
+
+    static string Nabywca(XDocument x) => W(x.Descendants().First(e => e.Name.LocalName == "Podmiot2"), "NIP");
+
+    [Fact]
+    public void RemscanFaktura()
+    {
+        var baza = s.NowaBaza("remscan");
+        Dane.RemscanF(s, baza, 40, "FV 40/12/2026", 41, 42);
+        var x = Odpowiedz(Instancja.Ustawienia(s, baza), "SendFaktId|remscan|F|40");
+        Assert.Equal(Srodowisko.NipNabywcy, Nabywca(x));
+        Pola(x, ("P_2", "FV 40/12/2026"), ("P_1", Dzis), ("P_13_1", "200.00"), ("P_14_1", "46.00"), ("P_13_2", "100.00"), ("P_14_2", "8.00"), ("P_15", "354.00"));
+        // The lines of both delivery documents, summed per item.
+        var w = Wiersze(x).ToList();
+        Assert.Equal(2, w.Count);
+        Pola(w[0], ("P_7", "Śruba M8"), ("P_8B", "4.0000"), ("P_11", "200.00"), ("P_12", "23"));
+        Pola(w[1], ("P_7", "Nakrętka M8"), ("P_8B", "2.0000"), ("P_11", "100.00"), ("P_12", "8"));
+    }
+
+    [Fact]
+    public void Wrest()
+    {
+        var baza = s.NowaBaza("wrest");
+        Dane.Wrest(s, baza, 7, "R 7/2026", "G");
+        var ini = Instancja.Ustawienia(s, baza);
+        ini["Root/groupRest"] = "Nie";
+        var x = Odpowiedz(ini, "SendFaktId|wrest|D|7");
+        Assert.Equal(Srodowisko.NipNabywcy, Nabywca(x));
+        Pola(x, ("P_2", "R 7/2026"), ("P_1", Dzis), ("P_13_1", "50.00"), ("P_14_1", "11.50"), ("P_13_2", "64.81"), ("P_14_2", "5.19"), ("P_15", "131.50"));
+        // ksefgrup G (groupRest=Nie): one gross line per VAT rate.
+        var w = Wiersze(x).ToList();
+        Assert.Equal(2, w.Count);
+        Pola(w[0], ("P_7", "usługa gastronomiczna B"), ("P_8B", "1"), ("P_11A", "70.00"), ("P_12", "8"));
+        Pola(w[1], ("P_7", "usługa gastronomiczna A"), ("P_8B", "1"), ("P_11A", "61.50"), ("P_12", "23"));
+    }
+
+    [Fact]
+    public void Ihotel()
+    {
+        var baza = s.NowaBaza("ihotel");
+        Dane.Ihotel(s, baza, 8, "H 8/2026");
+        var x = Odpowiedz(Instancja.Ustawienia(s, baza), "SendFaktId|ihotel|D|8");
+        Assert.Equal(Srodowisko.NipNabywcy, Nabywca(x));
+        Pola(x, ("P_2", "H 8/2026"), ("P_1", Dzis), ("P_13_1", "48.78"), ("P_14_1", "11.22"), ("P_13_2", "537.04"), ("P_14_2", "42.96"), ("P_15", "640.00"));
+        // groupHot=Tak: hotel and gastronomy lines apart, one per VAT rate.
+        var w = Wiersze(x).Select(e => (W(e, "P_7"), W(e, "P_11A"), W(e, "P_12"))).ToList();
+        Assert.Equal([("usługa hotelowa B", "500.00", "8"), ("usługa gastronomiczna B", "80.00", "8"), ("usługa gastronomiczna A", "60.00", "23")], w);
+    }
+
+    [Fact]
+    public void RemscanOdbc()
+    {
+        var baza = s.NowaBaza("remscan");
+        Dane.RemscanD(s, baza, 11, "FV 11/12/2026");
+        var ini = Instancja.Ustawienia(s, baza);
+        ini["Root/odbc"] = "Tak";
+        ini["Root/ConnString"] = s.PolaczenieOdbc(baza);
+        var x = Odpowiedz(ini, "SendFaktId|remscan|D|11");
+        Assert.Equal(Srodowisko.NipNabywcy, Nabywca(x));
+        Pola(x, ("P_2", "FV 11/12/2026"), ("P_1", Dzis), ("P_13_1", "100.00"), ("P_14_1", "23.00"), ("P_15", "177.00"), ("NrRB", "61109010140000071219812874"));
+        Assert.Equal(["Śruba M8", "Nakrętka M8"], Wiersze(x).Select(e => W(e, "P_7")));
+    }
+
+    [Fact]
+    public void RemscanKorekta()
+    {
+        var baza = s.NowaBaza("remscan");
+        Dane.RemscanD(s, baza, 20, "FV 20/12/2026");
+        s.Wykonaj(baza, "INSERT INTO ksef (idd, data, KsefeNumber) VALUES (20, NOW(), @nr)", ("@nr", "5260250274-20261214-0A1B2C3D4E5F-7A"));
+        Dane.RemscanD(s, baza, 21, "KOR 21/12/2026", '2', -1, 20);
+        var x = Odpowiedz(Instancja.Ustawienia(s, baza), "SendFaktId|remscan|D|21");
+        Pola(x, ("RodzajFaktury", "KOR"), ("NrFaKorygowanej", "FV 20/12/2026"), ("NrKSeFFaKorygowanej", "5260250274-20261214-0A1B2C3D4E5F-7A"));
+        // A negative quantity is allowed on a correction.
+        Assert.Equal("-1.0000", W(Wiersze(x).First(), "P_8B"));
+    }
+
+    [Fact]
+    public void RemscanBledy()
+    {
+        var baza = s.NowaBaza("remscan");
+        Dane.RemscanD(s, baza, 30, "PA 30/12/2026", '0');
+        Dane.RemscanD(s, baza, 31, "FV 31/12/2026", ilosc: -2);
+        using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
+        Assert.Contains("|error|Dokument o id30 nie jest zadeklarowany do wysyłki KSEF", p.Wyslij("SendFaktId|remscan|D|30"));
+        Assert.Contains("|error|Brak dokumentu o id99", p.Wyslij("SendFaktId|remscan|D|99"));
+        Assert.Contains("|error|Error: W dokumencie 31 jest ujemna ilość", p.Wyslij("SendFaktId|remscan|D|31"));
+    }
 }
