@@ -100,7 +100,6 @@ namespace InKsef2
             CertificateRequest zadanie = typ == Ksef.EncryptionMethodEnum.ECDsa
                 ? new CertificateRequest(nazwa.Build(), ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256)
                 : new CertificateRequest(nazwa.Build(), RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            zadanie.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation, true));
             return zadanie.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddYears(1));
         }
     }

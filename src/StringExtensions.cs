@@ -46,7 +46,6 @@ namespace InKsef2
         public static DateTime ObjToDateTime(this object o)
         {
             if (o is DateTime data) return data;
-            if (o is DateTimeOffset dataO) return dataO.DateTime;
             return DateTime.TryParse(o.ObjToString().Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime wynik) ? wynik : DateTime.MinValue;
         }
 

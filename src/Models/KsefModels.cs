@@ -108,7 +108,6 @@ namespace InKsef2.Models
 
     public class InvoiceExportPackage
     {
-        public int InvoiceCount { get; set; }
         public ICollection<InvoiceExportPackagePart> Parts { get; set; }
     }
 
