@@ -43,7 +43,7 @@ public sealed class Instancja : IDisposable
         Folder = Directory.CreateDirectory(Path.Combine(korzen, "app")).FullName;
         var cfg = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         var zrodlo = Path.Combine(s.Repo, "src", "bin", cfg, "net10.0");
-        foreach (var plik in Directory.GetFiles(zrodlo, "*", SearchOption.AllDirectories))
+        foreach (var plik in Directory.GetFiles(zrodlo, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(f) != "ksef2.ini"))
         {
             var cel = Path.Combine(Folder, Path.GetRelativePath(zrodlo, plik));
             Directory.CreateDirectory(Path.GetDirectoryName(cel));
@@ -81,7 +81,7 @@ public sealed class Instancja : IDisposable
         return true;
     }
 
-    public bool Zakonczony => proces.WaitForExit(30000);
+    public bool Zakonczony => proces.WaitForExit(30000) && proces.WaitForExit(-1);
 
     // Sends one command line in Windows-1250 and reads the answer until the program closes the connection.
     public string Wyslij(string linia)

@@ -58,7 +58,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     [Fact]
     public void GetFaktListujeSprzedaz()
     {
-        var (sprzedawca, ksefNr) = Sprzedaj(Srodowisko.NipyZakupu[0], "FV 51/J7");
+        var (sprzedawca, ksefNr) = Sprzedaj(Srodowisko.NipNabywcy, "FV 51/J7");
         using (sprzedawca)
         {
             var odp = sprzedawca.Wyslij("GetFakt|x|x|1");
