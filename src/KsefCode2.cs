@@ -1207,15 +1207,18 @@ namespace InKsef2
             {
                 InKsef2.Models.PagedInvoice pagedInvoice;
                 var pageOffset = 0;
+                var wszystkie = new List<InKsef2.Models.InvoiceSummary>();
                 while (true)
                 {
                     pagedInvoice = await PobierzMetedeneFaktur(typFaktury, pageOffset, 10, 30);
+                    wszystkie.AddRange(pagedInvoice.Invoices);
                     if (!pagedInvoice.HasMore)
                     {
                         break;
                     }
                     pageOffset++;
                 }
+                pagedInvoice.Invoices = wszystkie;
                 if (pagedInvoice.Status == null)
                     pagedInvoice.Status = new StatusInfo { Code = 200, Description = $"Znaleziono {pagedInvoice.Invoices.Count} faktur" };
                 return pagedInvoice;

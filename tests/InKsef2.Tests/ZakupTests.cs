@@ -56,16 +56,18 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     }
 
     [Fact]
-    public void GetFaktListujeSprzedaz()
+    public void GetFaktListujeSprzedazWszystkichStron()
     {
-        var (sprzedawca, ksefNr) = Sprzedaj(Srodowisko.NipNabywcy, "FV 51/J7");
-        using (sprzedawca)
-        {
-            var odp = sprzedawca.Wyslij("GetFakt|x|x|1");
-            Assert.Contains("OK| [", odp);
+        var baza = s.NowaBaza("remscan");
+        var ids = Enumerable.Range(70, 11).ToList();
+        foreach (var id in ids) Dane.RemscanD(s, baza, id, $"FV {id}/J7");
+        using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
+        Assert.Equal(11, p.Wyslij("SendFaktId|remscan|d|" + string.Join(",", ids)).Split("OK|").Length - 1);
+        // Eleven invoices take two pages of ten; the answer lists them all.
+        var odp = p.Wyslij("GetFakt|x|x|1");
+        Assert.Contains("OK| [", odp);
+        foreach (var ksefNr in s.Zapytaj(baza, "select KsefeNumber from ksef").Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]))
             Assert.Contains($"\"KsefNumber\":\"{ksefNr}\"", odp);
-            Assert.Contains("\"InvoiceNumber\":\"FV 51/J7\"", odp);
-        }
     }
 
     [Fact]
