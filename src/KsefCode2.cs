@@ -1229,13 +1229,13 @@ namespace InKsef2
             if (pagedInvoices.Status != null && pagedInvoices.Status.Code != 200)
                 return pagedInvoices;
 
+            if (pagedInvoices.Status == null)
+                pagedInvoices.Status = new StatusInfo  { Code = 2002, Description = $"Zanleziono {pagedInvoices.Invoices.Count} faktur", Details=new string[] { ""} }  ;
             if (pagedInvoices.Invoices.Count == 0)
             {
 
                 return pagedInvoices;
             }
-            if (pagedInvoices.Status == null)
-                pagedInvoices.Status = new StatusInfo  { Code = 2002, Description = $"Zanleziono {pagedInvoices.Invoices.Count} faktur", Details=new string[] { ""} }  ;
 
             await Polaczenie.Syslog($"{polac} Mozliwe do pobrania: {pagedInvoices.Invoices.Count}");
             //najtańszy sposób sprawdzenia czy mamy poza dokksef czy już je wczytaliśmy

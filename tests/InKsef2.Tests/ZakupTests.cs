@@ -56,6 +56,15 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     }
 
     [Fact]
+    public void GetFaktBezFakturZakupu()
+    {
+        using var p = new Instancja(s, Instancja.Ustawienia(s, BazaNabywcy()));
+        var odp = p.Wyslij("GetFakt|x|x|0");
+        Assert.Contains("error|2002|Zanleziono 0 faktur", odp);
+        Assert.DoesNotContain("zerwane", odp);
+    }
+
+    [Fact]
     public void GetFaktListujeSprzedazWszystkichStron()
     {
         var baza = s.NowaBaza("remscan");
