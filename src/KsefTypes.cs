@@ -48,11 +48,7 @@ namespace InKsef2
             if (element != null) return element;
             foreach (var obiekt in obiekty)
                 foreach (XmlNode wezel in obiekt.Data)
-                    if (wezel is XmlElement e)
-                    {
-                        if (e.GetAttribute("Id") == idValue) return e;
-                        if (e.SelectSingleNode($"//*[@Id='{idValue}']") is XmlElement znaleziony) return znaleziony;
-                    }
+                    if (wezel.SelectSingleNode($"//*[@Id='{idValue}']") is XmlElement znaleziony) return znaleziony;
             return null;
         }
     }

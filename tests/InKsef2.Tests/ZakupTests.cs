@@ -3,15 +3,15 @@ namespace InKsef2.Tests;
 [Collection("Ksef")]
 public class ZakupTests(Srodowisko s)
 {
-    // The seller sends invoice `numer` to the buyer `nip` (J4) and keeps running; returns its KSeF number.
-    (Instancja, string) Sprzedaj(string nip, string numer)
+    // The seller sends invoice `numer` to the buyer `nip` (J4); returns its KSeF number.
+    string Sprzedaj(string nip, string numer)
     {
         var baza = s.NowaBaza("remscan");
         Dane.RemscanD(s, baza, 50, numer);
         s.Wykonaj(baza, "UPDATE kontrahenci SET nip=@nip", ("@nip", nip));
-        var p = new Instancja(s, Instancja.Ustawienia(s, baza));
+        using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
         Assert.Contains("OK|", p.Wyslij("SendFaktId|remscan|d|50"));
-        return (p, (string)s.Zapytaj(baza, "select KsefeNumber from ksef where idd=50").Rows[0][0]);
+        return (string)s.Zapytaj(baza, "select KsefeNumber from ksef where idd=50").Rows[0][0];
     }
 
     // A buyer's database that knows the seller and the first line's barcode.
@@ -46,8 +46,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     public void GetFaktZapisujeFakturyZakupu()
     {
         string nip = Srodowisko.NipyZakupu[0], numer = "FV 50/J6";
-        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
-        sprzedawca.Dispose();
+        var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
         p.Wyslij("GetFakt|x|x|0");
@@ -83,8 +82,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     public void GetFaktsPobieraEksport()
     {
         string nip = Srodowisko.NipyZakupu[1], numer = "FV 52/J8";
-        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
-        sprzedawca.Dispose();
+        var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
         Assert.Contains("error|400|", p.Wyslij("GetFakts|x|-200|1"));
@@ -96,8 +94,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     public void AutozakupPobieraSam()
     {
         string nip = Srodowisko.NipyZakupu[2], numer = "FV 53/J9";
-        var (sprzedawca, ksefNr) = Sprzedaj(nip, numer);
-        sprzedawca.Dispose();
+        var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         var ini = Instancja.Ustawienia(s, baza, nip);
         ini["Root/autozakup"] = "Tak";
