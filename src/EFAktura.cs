@@ -292,10 +292,11 @@ namespace InKsef2
                 }
             }
 
-            // A correction takes its documents from dokumentK, any other invoice those linked by idf.
-            // DataSet table lookup ignores case when names are unique, so "dokumentk" finds
-            // "dokumentK".
-            string idd2 = ds.Tables["dokumentk"] == null ? $"select id from dokument where idf={id}" : string.Join(",", ds.Tables["dokumentk"].AsEnumerable().Select(x => x["id"]));
+            // A correction takes its documents from dokumentK, any other invoice those linked by idf
+            // (dokumentF). DataSet table lookup ignores case when names are unique, so "dokumentk"
+            // finds "dokumentK".
+            if (ds.Tables["dokumentk"] == null) b.FillLocal(ds, "dokumentF", "select id from dokument where idf=?", id);
+            string idd2 = string.Join(",", (ds.Tables["dokumentk"] ?? ds.Tables["dokumentF"]).AsEnumerable().Select(x => x["id"]));
 
             z = $"select id from faktury where id={id}";
             b.FillLocal(ds, "zamowie", z);
@@ -930,7 +931,7 @@ namespace InKsef2
                                       " do " + ds.Tables["dokument"].Rows[0]["data_do"].ObjToDateTime().ToString("dd.MM.yyyy");
                         }
                         List<FakturaFADaneFaKorygowanej> lista = new();
-                        foreach (DataRow r in ds.Tables["dokumentkp"].Rows)
+                        foreach (DataRow r in (ds.Tables["dokumentkp"] ?? ds.Tables["dokumentk"]).Rows)
                         {
                             object[] items = new object[2] { (sbyte)1, r["ksefenumber"].ToString().Trim() };
                             ItemsChoiceType6[] itemsna = new ItemsChoiceType6[2] { ItemsChoiceType6.NrKSeF, ItemsChoiceType6.NrKSeFFaKorygowanej };

@@ -226,7 +226,7 @@ string lpKeyName, string lpString, string lpFilename);
 
         // P O B I E R A N I E   D A N Y C H . (SQL)................................................
 
-        public int FillLocal(System.Data.DataSet s, string tabela, string pytanie)
+        public int FillLocal(System.Data.DataSet s, string tabela, string pytanie, params object[] wartosci)
         {
             if (odbc)
             {
@@ -234,6 +234,8 @@ string lpKeyName, string lpString, string lpFilename);
                 if (localOdbcCommand.Connection.State != System.Data.ConnectionState.Open) OpenConnection();
                 using (OdbcDataAdapter da = new OdbcDataAdapter(pytanie, localOdbcConnection))
                 {
+                    // Each value fills the next positional "?" of the query.
+                    foreach (object w in wartosci) da.SelectCommand.Parameters.AddWithValue("?", w);
                     // Any earlier table with the same name is dropped first, so the data set holds
                     // only the rows from this query and not rows appended to an old result.
                     if (s.Tables.Contains(tabela)) s.Tables.Remove(tabela);
@@ -276,6 +278,7 @@ string lpKeyName, string lpString, string lpFilename);
                 if (localSqlCommand.Connection.State != System.Data.ConnectionState.Open) OpenConnection();
                 using (MySqlDataAdapter da = new MySqlDataAdapter(pytanie, localSqlConnection))
                 {
+                    foreach (object w in wartosci) da.SelectCommand.Parameters.AddWithValue("?", w);
                     if (s.Tables.Contains(tabela)) s.Tables.Remove(tabela);
                     try
                     {

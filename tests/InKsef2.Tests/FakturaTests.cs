@@ -100,14 +100,15 @@ public class FakturaTests(Srodowisko s)
     public void RemscanOdbc()
     {
         var baza = s.NowaBaza("remscan");
-        Dane.RemscanD(s, baza, 11, "FV 11/12/2026");
+        Dane.RemscanF(s, baza, 11, "FV 11/12/2026", 12, 13);
         var ini = Instancja.Ustawienia(s, baza);
         ini["Root/odbc"] = "Tak";
         ini["Root/ConnString"] = s.PolaczenieOdbc(baza);
-        var x = Odpowiedz(ini, "SendFaktId|remscan|D|11");
+        var x = Odpowiedz(ini, "SendFaktId|remscan|F|11");
         Assert.Equal(Srodowisko.NipNabywcy, Nabywca(x));
-        Pola(x, ("P_2", "FV 11/12/2026"), ("P_1", Dzis), ("P_13_1", "100.00"), ("P_14_1", "23.00"), ("P_15", "177.00"), ("NrRB", "61109010140000071219812874"));
-        Assert.Equal(["Śruba M8", "Nakrętka M8"], Wiersze(x).Select(e => W(e, "P_7")));
+        Pola(x, ("P_2", "FV 11/12/2026"), ("P_1", Dzis), ("P_13_1", "200.00"), ("P_14_1", "46.00"), ("P_15", "354.00"), ("NrRB", "61109010140000071219812874"));
+        // The delivery documents are found through a "?" parameter, their lines summed per item.
+        Assert.Equal([("Śruba M8", "4.0000"), ("Nakrętka M8", "2.0000")], Wiersze(x).Select(e => (W(e, "P_7"), W(e, "P_8B"))));
     }
 
     [Fact]
@@ -121,6 +122,11 @@ public class FakturaTests(Srodowisko s)
         Pola(x, ("RodzajFaktury", "KOR"), ("NrFaKorygowanej", "FV 20/12/2026"), ("NrKSeFFaKorygowanej", "5260250274-20261214-0A1B2C3D4E5F-7A"));
         // A negative quantity is allowed on a correction.
         Assert.Equal("-1.0000", W(Wiersze(x).First(), "P_8B"));
+        // An F correction with status "}" names the original dokument given by idem2.
+        Dane.RemscanF(s, baza, 22, "KOR 22/12/2026");
+        s.Wykonaj(baza, "UPDATE faktury SET status='}', idem2=20 WHERE id=22; UPDATE dokset SET ttd=@ttd WHERE id=22", ("@ttd", Dane.Ttd('2')));
+        x = Odpowiedz(Instancja.Ustawienia(s, baza), "SendFaktId|remscan|F|22");
+        Pola(x, ("RodzajFaktury", "KOR"), ("NrFaKorygowanej", "FV 20/12/2026"), ("NrKSeFFaKorygowanej", "5260250274-20261214-0A1B2C3D4E5F-7A"));
     }
 
     [Fact]
