@@ -1053,16 +1053,18 @@ namespace InKsef2
                     }
                 }
 
+                int nrWiersza = 1; // numer wiersza faktury, liczony jak NrWierszaFa w FaWiersz
                 for (var iii = 0; iii < ds.Tables["obroty"].Rows.Count; iii++)
                 {
                     DataRow r = ds.Tables["obroty"].Rows[iii];
-                    var adnotx = (iii + 1).ToString();
+                    var adnotx = nrWiersza.ToString();
+                    if (r["vat"].ToString() != "F" && (!ds.Tables["obroty"].Columns.Contains("korekta") || r["korekta"].ObjToInt(0) != 1)) nrWiersza++;
                     if (r["seria"] != DBNull.Value)
                     {
                         DateTime terminwazn = r["termin_waznosci"].ObjToDateTime();
                         // Batch and expiry data are written only for expiry years after 2023, and
-                        // never for "F" documents. NrWiersza follows the row order in obroty,
-                        // which is also the order of line numbers.
+                        // never for "F" documents. NrWiersza is the line's NrWierszaFa:
+                        // depreciation rows have no line, before-correction rows share the next.
                         if (terminwazn.Year > 2023 && dokumentFaktura.ToUpper() != "F")
                         {
                             TKluczWartosc tKluczWartosc = new()
@@ -1856,12 +1858,13 @@ namespace InKsef2
 
             if (rodzajFaktury == "2")
             {
-                z = $"select d.id,d.sdow as dokument,coalesce(f.id,-1) idksef ,ksefenumber,d.data,f.data dataf ,d.data as datazrodla, '<' as status " +
+                z = $"select d.id,d.sdow as dokument,coalesce(f.id,-1) idksef ,ksefenumber,d.data,f.data dataf ,d.data as datazrodla, if(d.id={id},'','<') as status " +
                                                         $" from dokument d left join ksef f on d.id=f.idd " +
-                                                        $" where d.id={ds.Tables["dokument"].Rows[0]["idk"].ToString()} or d.id={id}";
+                                                        $" where d.id={ds.Tables["dokument"].Rows[0]["idk"].ToString()} or d.id={id} order by d.id={id}";
                 b.FillLocal(ds, "dokumentK", z);
                 // The query includes both the original and the document itself, so fewer than 2
-                // rows means the original is missing.
+                // rows means the original is missing. The original comes first with status '<';
+                // the document itself has no status, so it is not listed as corrected.
                 if (ds.Tables["dokumentK"].Rows.Count < 2)
                 {
                     return $"Brak dokumentu pierwotnego do id{id}";

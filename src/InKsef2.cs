@@ -80,9 +80,9 @@ namespace InKsef2
                 Ksef.d.Add("F", " ");
                 Ksef.d.Add("0", " 0");
                 Ksef.d.Add("Z", "zw");
-                // The PORT key falls back to text that names tokenKsef, so an unedited file stores
-                // that whole string under PORT rather than a bare number.
-                Ksef.d.Add("PORT", INI.GetIniFileString(Path.GetDirectoryName(AppContext.BaseDirectory) + "\\ksef2.ini", "Root", "PORT", "(ini)[Root]tokenKsef=10010"));
+                // The PORT key falls back to its own marker, so an unedited file stores that whole
+                // string under PORT rather than a bare number.
+                Ksef.d.Add("PORT", INI.GetIniFileString(Path.GetDirectoryName(AppContext.BaseDirectory) + "\\ksef2.ini", "Root", "PORT", "(ini)[Root]PORT=10010"));
 
                 Ksef.d.Add("ksefBaseUrl", INI.GetIniFileString(Path.GetDirectoryName(AppContext.BaseDirectory) + "\\ksef2.ini", "Root", "ksefBaseUrl", "(ini)[Root]ksefBaseUrl=https://api.ksef.mf.gov.pl"));
                 Ksef.d.Add("tokenKsef", INI.GetIniFileString(Path.GetDirectoryName(AppContext.BaseDirectory) + "\\ksef2.ini", "Root", "tokenKsef", "(ini)[Root]tokenKsef=wpisz tokenksef"));
@@ -190,7 +190,8 @@ string lpKeyName, string lpString, string lpFilename);
 
         /// <summary>
         /// Only the connection reached through the command of the chosen backend is closed and
-        /// disposed; the command object itself is not disposed.
+        /// disposed; the command object itself is not disposed. A command never made (the
+        /// connection failed to open) leaves nothing to close.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -200,7 +201,7 @@ string lpKeyName, string lpString, string lpFilename);
             {
                 if (odbc)
                 {
-                    if (localOdbcCommand.Connection != null)
+                    if (localOdbcCommand?.Connection != null)
                     {
                         if (localOdbcCommand.Connection.State != System.Data.ConnectionState.Closed)
                         {
@@ -211,7 +212,7 @@ string lpKeyName, string lpString, string lpFilename);
                 }
                 else
                 {
-                    if (localSqlCommand.Connection != null)
+                    if (localSqlCommand?.Connection != null)
                     {
                         if (localSqlCommand.Connection.State != System.Data.ConnectionState.Closed)
                         {
@@ -251,11 +252,11 @@ string lpKeyName, string lpString, string lpFilename);
                     catch (Exception ex)
                     {
                         // These two messages are treated as a dropped connection: the query is
-                        // retried once after reopening, and a second failure returns -1.
+                        // retried once on the reopened connection, and a second failure returns -1.
                         if (ex.Message == "Połączenie zostało wyłączone." || ex.Message == "Fatal error encountered during command execution")
                         {
                             Console.WriteLine("błąd reconect: 10912, " + pytanie + "   " + ex.Message);
-                            try { OpenConnection(); wynik = da.Fill(s, tabela);  }
+                            try { OpenConnection(); da.SelectCommand.Connection = localOdbcConnection; wynik = da.Fill(s, tabela);  }
                             catch(Exception e)
                             {
                                 Console.WriteLine("błąd: 10911, " + pytanie + "   " + e.Message);
@@ -293,7 +294,7 @@ string lpKeyName, string lpString, string lpFilename);
                         if (ex.Message == "Połączenie zostało wyłączone." || ex.Message == "Fatal error encountered during command execution")
                         {
                             Console.WriteLine("błąd reconect: 10912, " + pytanie + "   " + ex.Message);
-                            try { OpenConnection(); wynik = da.Fill(s, tabela); }
+                            try { OpenConnection(); da.SelectCommand.Connection = localSqlConnection; wynik = da.Fill(s, tabela); }
                             catch (Exception e) { 
                                 Console.WriteLine("błąd: 10911, " + pytanie + "   " + e.Message);
                                 wynik = -1;
@@ -334,9 +335,9 @@ string lpKeyName, string lpString, string lpFilename);
                     }
                     catch (System.Exception msg)
                     {
-                        // The second argument is used as a format argument, and the message has no
-                        // placeholder for it, so the version does not appear in the output.
-                        Console.WriteLine("błąd: 12901, " + msg.Message, "wer:" + Config.ver);
+                        // The message and the version are format arguments, so braces in them are
+                        // printed as they are.
+                        Console.WriteLine("błąd: 12901, {0} {1}", msg.Message, "wer:" + Config.ver);
                         return -1;
                     }
                 }
@@ -358,7 +359,7 @@ string lpKeyName, string lpString, string lpFilename);
                     }
                 catch (System.Exception msg)
                 {
-                    Console.WriteLine("błąd: 12901, " + msg.Message, "wer:" + Config.ver);
+                    Console.WriteLine("błąd: 12901, {0} {1}", msg.Message, "wer:" + Config.ver);
                     return -1;
                 }
             }
@@ -392,7 +393,7 @@ string lpKeyName, string lpString, string lpFilename);
                     {
                             return -3;
                     }
-                    Console.WriteLine("błąd: 12900, " + zapytanie + "   " +  ex.Message, "wer:" + Config.ver);
+                    Console.WriteLine("błąd: 12900, {0}   {1} {2}", zapytanie, ex.Message, "wer:" + Config.ver);
                     rowsAffected = -2;
                 }
 
@@ -415,7 +416,7 @@ string lpKeyName, string lpString, string lpFilename);
                     {
                         return -3;
                     }
-                    Console.WriteLine("błąd: 12900, " + zapytanie + "   " + ex.Message, "wer:" + Config.ver);
+                    Console.WriteLine("błąd: 12900, {0}   {1} {2}", zapytanie, ex.Message, "wer:" + Config.ver);
                     num = -2;
                 }
                 return num;
@@ -442,11 +443,10 @@ string lpKeyName, string lpString, string lpFilename);
                 }
                 catch (Exception exception1)
                 {
-                    // With quiet set, a failure returns -1 at once; without it, the error is
-                    // logged and execution goes on, so last_insert_id is still queried after a
-                    // failed statement.
-                    if (!quiet) Console.WriteLine("Błąd!!! 10920:" + exception1.Message + "," + zapytanie, "wer:" + Config.ver);
-                    else return -1;
+                    // A failure returns -1 at once, so last_insert_id is never read after a failed
+                    // statement; without quiet the error is logged first.
+                    if (!quiet) Console.WriteLine("Błąd!!! 10920:{0},{1} {2}", exception1.Message, zapytanie, "wer:" + Config.ver);
+                    return -1;
                 }
 
                 // last_insert_id() is read on the same connection right after the insert, because
@@ -470,8 +470,8 @@ string lpKeyName, string lpString, string lpFilename);
             }
             catch (Exception exception1)
             {
-                if (!quiet) Console.WriteLine("Błąd!!! 10920:" + exception1.Message + "," + zapytanie, "wer:" + Config.ver);
-                else return -1;
+                if (!quiet) Console.WriteLine("Błąd!!! 10920:{0},{1} {2}", exception1.Message, zapytanie, "wer:" + Config.ver);
+                return -1;
             }
 
             if (last_insert_id)

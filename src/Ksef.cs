@@ -34,6 +34,8 @@ namespace InKsef2
         public static string wersja = "0.0.81";
 
         public static int PORT = 10010;
+        // Timer automatycznego zakupu; pole trzyma go przy życiu, by GC go nie zebrał.
+        static System.Threading.Timer timerZakupu;
         AuthorisationChallengeResponse Challenge;
 
         internal static string nip { get; set; }
@@ -132,7 +134,7 @@ namespace InKsef2
                     // This fires at once and then every five minutes. Runs are not serialized, so
                     // a run longer than five minutes overlaps the next. An exception is logged and
                     // the timer keeps firing.
-                    var timer = new System.Threading.Timer(
+                    timerZakupu = new System.Threading.Timer(
                         async _ =>
                         {
                             try
@@ -842,9 +844,8 @@ namespace InKsef2
             };
         }
         /// <summary>
-        /// Any failure in challenge, login or redeem is swallowed, so the result is null and
-        /// callers must check it. Only lengths are printed, so token values never reach the console
-        /// here.
+        /// Any failure in challenge, login or redeem is printed and thrown on to the caller. Only
+        /// lengths are printed, so token values never reach the console here.
         /// </summary>
         internal async Task<AuthenticationOperationStatusResponse>getauthtoken()
         {
@@ -859,9 +860,10 @@ namespace InKsef2
                 Console.WriteLine("Nip:" + nip);
                 Console.WriteLine("KsefToken: (długość " + (tokenKsef?.Length ?? 0) + ")");
                 Console.WriteLine("AccessToken: (długość " + (accessTokenResponse.AccessToken.Token?.Length ?? 0) + ")");
-            }catch(Exception)
+            }catch(Exception ex)
             {
-                
+                Console.WriteLine("Błąd uwierzytelniania tokenem: " + ex.Message);
+                throw;
             }
             return accessTokenResponse;
         }
@@ -999,12 +1001,12 @@ namespace InKsef2
                 HttpResponseMessage response = await client.SendAsync(request);
 
                 var responseJson = await response.Content.ReadAsStringAsync();
-                // Network or JSON failures return null instead of throwing.
+                // Network or JSON failures are thrown on to the caller.
                 return JsonSerializer.Deserialize<SignatureResponse>(responseJson, options);
             }catch (Exception)
             {
+                throw;
             }
-            return null;
         }
         public byte[] EncryptKsefTokenWithRSAUsingPublicKey(byte[] content)
         {
@@ -1392,7 +1394,7 @@ namespace InKsef2
             <DigestValue>{rawHashBase64}</DigestValue>
           </xades:CertDigest>
           <xades:IssuerSerial>
-            <X509IssuerName>{certIssuer}</X509IssuerName>
+            <X509IssuerName>{System.Security.SecurityElement.Escape(certIssuer)}</X509IssuerName>
             <X509SerialNumber>{certSerialDecimal}</X509SerialNumber>
           </xades:IssuerSerial>
         </xades:Cert>
@@ -1445,7 +1447,7 @@ namespace InKsef2
                         $"            <DigestValue>{rawHashBase64}</DigestValue>\r\n" +
                       $"          </xades:CertDigest>\r\n" +
                       $"          <xades:IssuerSerial>\r\n" +
-                        $"            <X509IssuerName>{certIssuer}</X509IssuerName>\r\n" +
+                        $"            <X509IssuerName>{System.Security.SecurityElement.Escape(certIssuer)}</X509IssuerName>\r\n" +
                         $"            <X509SerialNumber>{certSerialDecimal}</X509SerialNumber>\r\n" +
                       $"          </xades:IssuerSerial>\r\n" +
                     $"        </xades:Cert>\r\n" +
@@ -1753,7 +1755,7 @@ namespace InKsef2
         {
             using HttpClient client = new HttpClient();
 
-            string endpointUrl = ksefBaseUrl + "https://ksef-test.mf.gov.pl";
+            string endpointUrl = ksefBaseUrl + "/v2/auth/challenge";
             var challengeRequest = new ContextIdentifier("onip", nip);
             var jsonContent = new StringContent(JsonSerializer.Serialize(new { contextIdentifier = challengeRequest }), Encoding.UTF8, "application/json");
             client.DefaultRequestHeaders.Add("Accept", "application/json");

@@ -93,8 +93,6 @@ namespace InKsef2
                     httpRequestMessage.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     httpRequestMessageG.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
-                    System.Threading.Thread.Sleep(25000);
-
                     response = await clientG.SendAsync(httpRequestMessageG, HttpCompletionOption.ResponseHeadersRead);
                     Models.HttpResponseMessageExtensions.HasBody(response, httpRequestMessage.Method);
                     var headers = new Dictionary<string, IEnumerable<string>>(StringComparer.OrdinalIgnoreCase);
@@ -116,9 +114,22 @@ namespace InKsef2
                     {
                         var responseText = await reader.ReadToEndAsync();
                         var status = JsonSerializer.Deserialize<Models.InvoiceExportStatusResponse>(responseText, options);
+                        var start = DateTime.UtcNow;
+                        while (status.Status?.Code == 100 && DateTime.UtcNow - start < TimeSpan.FromMinutes(2)) // eksport w trakcie przygotowania
+                        {
+                            await Task.Delay(1000);
+                            using var ponownie = new HttpRequestMessage(HttpMethod.Get, httpRequestMessageG.RequestUri);
+                            ponownie.Headers.Authorization = httpRequestMessageG.Headers.Authorization;
+                            status = JsonSerializer.Deserialize<Models.InvoiceExportStatusResponse>(await (await clientG.SendAsync(ponownie)).Content.ReadAsStringAsync(), options);
+                        }
+                        if (status.Package == null) // eksport nieudany albo wciąż w trakcie
+                        {
+                            pagedInvoice.Status = status.Status;
+                            return pagedInvoice;
+                        }
 
                         ICollection<Models.InvoiceExportPackagePart> parts = status.Package.Parts;
-                        Models.InvoiceExportPackagePart part =  parts.FirstOrDefault();
+                        Models.InvoiceExportPackagePart part =  parts.OrderBy(x => x.OrdinalNumber).FirstOrDefault();
                         var httpResponseMessage = await clientG.GetAsync(part.Url);
                         var stream = await httpResponseMessage.Content.ReadAsStreamAsync();
 
@@ -141,6 +152,12 @@ namespace InKsef2
                             using var ms = new MemoryStream();
 
                             cryptoStream.CopyTo(ms);
+                            // kolejne części paczki, odszyfrowane po kolei, dopełniają ten sam plik ZIP
+                            foreach (var nastepna in parts.OrderBy(x => x.OrdinalNumber).Skip(1))
+                            {
+                                using var czesc = new CryptoStream(await clientG.GetStreamAsync(nastepna.Url), aes.CreateDecryptor(), CryptoStreamMode.Read);
+                                czesc.CopyTo(ms);
+                            }
 
                             var dss = new DataSet();
                             WczytajPaski(dss);
@@ -259,6 +276,7 @@ namespace InKsef2
 #pragma warning disable 168
 
                 List<Ksef.SendInvoiceResponse> sendInvoiceResponseList = new List<Ksef.SendInvoiceResponse>();
+                var xmlFaktur = new Dictionary<int, string>(); // treść wysłanej faktury wg id
                 var tsbCnt = idems.Split(',').Select(x => x.ToInt()).ToArray();
                 int ii = 0;
                 foreach (int item in tsbCnt)
@@ -319,6 +337,7 @@ namespace InKsef2
                         {
                             sendInvoiceResponse.id = id;
                             sendInvoiceResponseList.Add(sendInvoiceResponse );
+                            xmlFaktur[id] = fakturaXmlDoWyslania;
                             
                             ZapiszFaktureDoKsef(fakturaXmlDoWyslania, id,  sendInvoiceResponse,  openSessionResponse, data, iddf);
                             await Polaczenie.Syslog(polac + "Invoice refNumber: " + sendInvoiceResponse.ReferenceNumber);
@@ -330,6 +349,7 @@ namespace InKsef2
                 }
                 foreach (Ksef.SendInvoiceResponse sendInvoiceResponse in sendInvoiceResponseList)
                 {
+                    fakturaXmlDoWyslania = xmlFaktur[sendInvoiceResponse.id];
                     var statusAfterSend = await GetSessionStatusUntilInvoiceCountAvailableAsync(openSessionResponse.ReferenceNumber, accessToken, sendInvoiceResponseList.Count);
                     await Polaczenie.Syslog(polac + "------------------------------------------");
                     await Polaczenie.Syslog($"{polac}****statusAfterSend******({sendInvoiceResponse.id}): {statusAfterSend.Status.Description}");
@@ -454,12 +474,12 @@ namespace InKsef2
                     await Polaczenie.Syslog(polac + polac + "Błąd przesłania faktury do KSeF:");
                     await Polaczenie.Syslog($"{polac}Kod błędu:{sessionInvoice.Status.Code}");
                     await Polaczenie.Syslog(polac + "Kod opis:" + sessionInvoice.Status.Description);
-                    foreach (string item in sessionInvoice.Status.Details.ToArray() )
+                    foreach (string item in sessionInvoice.Status.Details?.ToArray() ?? [] )
                     {
                         await Polaczenie.Syslog(polac + "*** " + item);
                         if (sessionInvoice.Status.Code == 440)
                         {
-                            var s1 = item.Split("KSeF:")[1].Split("została")[0].Trim().Length; ;
+                            var s1 = item.Split("KSeF:").ElementAtOrDefault(1)?.Split("została")[0].Trim().Length; ;
                         }
                     }
 
@@ -536,7 +556,7 @@ namespace InKsef2
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    return new InKsef2.Models.SessionInvoice { Status = new StatusInfo { Code = (int)response.StatusCode, Description = response.Content.ToString() ,Details  = new List<string> { "Błąd wysyłki" } } };
+                    return new InKsef2.Models.SessionInvoice { Status = new StatusInfo { Code = (int)response.StatusCode, Description = json ,Details  = new List<string> { "Błąd wysyłki" } } };
                 }
 
                 var options = new JsonSerializerOptions
@@ -925,6 +945,8 @@ namespace InKsef2
             }
             catch (Exception ex)
             {
+                await Polaczenie.Syslog(polac + "Błąd uwierzytelniania tokenem: " + ex.Message);
+                throw;
             }
 
             Ksef.accessToken = accessTokenResponse;
@@ -1070,8 +1092,7 @@ namespace InKsef2
 
                     return JsonSerializer.Deserialize<Ksef.SignatureResponse>(responseText, options);
                 }
-                catch (Exception) { }
-                return null;
+                catch (Exception) { throw; }
             }
         }
 

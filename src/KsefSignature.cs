@@ -58,7 +58,8 @@ namespace InKsef2
             if (_ecdsa == null)
                 throw new CryptographicUnexpectedOperationException("Brak klucza do podpisu.");
 
-            return _ecdsa.SignHash(rgbHash, DSASignatureFormat.Rfc3279DerSequence);
+            // XML-DSig zapisuje podpis ECDSA jako r||s (IEEE P1363), nie jako sekwencję DER
+            return _ecdsa.SignHash(rgbHash, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
     }
     /// <summary>
@@ -82,7 +83,7 @@ namespace InKsef2
             if (_ecdsa == null) 
                 throw new CryptographicUnexpectedOperationException("Brak klucza do weryfikacji.");
 
-            return _ecdsa.VerifyHash(rgbHash, rgbSignature, DSASignatureFormat.Rfc3279DerSequence);
+            return _ecdsa.VerifyHash(rgbHash, rgbSignature, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
     }
 }

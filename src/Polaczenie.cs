@@ -16,8 +16,8 @@ namespace InKsef2
     class Polaczenie
     {
         TcpClient cnxn;
-        public static string polac { get; set; }
-        public static int polacn { get; set; }
+        public string polac { get; set; }
+        public int polacn { get; set; }
         private CultureInfo _CultureInfoForCommunication = new CultureInfo("pl-PL");
 
         internal Polaczenie(TcpClient cnxn)
@@ -33,8 +33,7 @@ namespace InKsef2
             string sotecid = "";
             string wid = "";
 
-            Ksef.polaczenie = ++Ksef.polaczenie;
-            polacn = Ksef.polaczenie;
+            polacn = Interlocked.Increment(ref Ksef.polaczenie);
                
             polac = polacn.ToString() + "|";
            
@@ -185,7 +184,7 @@ namespace InKsef2
             catch (Exception f)
             {
 
-                Console.WriteLine(Ksef.polaczenie.ToString() + "| " + DateTime.Now.ToString() + ":" + today + "A:" + sotecid + ", P:" + wid + ":Połączenie zostało zerwane !!! " + f.ToString());
+                Console.WriteLine(polacn.ToString() + "| " + DateTime.Now.ToString() + ":" + today + "A:" + sotecid + ", P:" + wid + ":Połączenie zostało zerwane !!! " + f.ToString());
                 try
                 {
                     st.WriteLine(polac+"error|Połączenie zostało zerwane !!! " + f.ToString());
@@ -199,7 +198,7 @@ namespace InKsef2
             finally
             {
 
-                Console.WriteLine(Ksef.polaczenie.ToString() + "| " + DateTime.Now.ToString() + ":" + today + "A:" + sotecid + ", P:" + wid + ":Połączenie zamknięte");
+                Console.WriteLine(polacn.ToString() + "| " + DateTime.Now.ToString() + ":" + today + "A:" + sotecid + ", P:" + wid + ":Połączenie zamknięte");
                 cnxn.Close();
 
 

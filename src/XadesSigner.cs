@@ -118,29 +118,17 @@ internal class Signer
         };
         signedXml.AddDataObject(dataObject);
 
-		// Ustawienie algorytmów
-		signedXml.Signature.SignedInfo.SignatureMethod = EcdsaSha256AlgorithmUrl;
+		// Ustawienie algorytmów (metoda podpisu zgodna z typem klucza)
+		signedXml.Signature.SignedInfo.SignatureMethod = rsaKey != null ? SignedXml.XmlDsigRSASHA256Url : EcdsaSha256AlgorithmUrl;
 		signedXml.Signature.SignedInfo.CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#";
 
 
 
 		// Obliczenie podpisu
 		signedXml.ComputeSignature();
-        // Pobranie podpisu XML
+        // Pobranie podpisu XML; wartość podpisu ECDSA jest już w formacie P1363 (EcdsaSignatureFormatter)
         var xmlDigitalSignature = signedXml.GetXml();
 
-
-        var ns = new XmlNamespaceManager(xmlDigitalSignature.OwnerDocument!.NameTable);
-        ns.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
-
-        // zamiana wartości podpisu z formatu DER na P1363
-        var sv = (XmlElement)xmlDigitalSignature.SelectSingleNode("ds:SignatureValue", ns)!;
-        var derBytes = Convert.FromBase64String(sv.InnerText);
-		var p1363 = EcdsaDerToP1363(derBytes, 32);
-		sv.InnerText = Convert.ToBase64String(p1363);
-
-		Console.WriteLine($"DER:  {derBytes.Length} bajtów");
-        Console.WriteLine($"P1363: {p1363.Length} bajtów");
 		xmlDocument.DocumentElement!.AppendChild(xmlDocument.ImportNode(xmlDigitalSignature, true));
 		return xmlDocument;
     }
@@ -168,7 +156,7 @@ internal class Signer
             <ds:DigestValue>{certDigest}</ds:DigestValue>
           </xades:CertDigest>
           <xades:IssuerSerial>
-            <ds:X509IssuerName>{issuerName}</ds:X509IssuerName>
+            <ds:X509IssuerName>{System.Security.SecurityElement.Escape(issuerName)}</ds:X509IssuerName>
             <ds:X509SerialNumber>{serialNumber}</ds:X509SerialNumber>
           </xades:IssuerSerial>
         </xades:Cert>

@@ -33,6 +33,7 @@ var tokeny = new Dictionary<string, Tok>();
 var sesje = new Dictionary<string, Sesja>();
 var faktury = new List<Faktura>();
 var eksporty = new Dictionary<string, Eksport>();
+var zapytaneEksporty = new HashSet<string>();
 int wydaneAccess = 0;
 
 var builder = WebApplication.CreateBuilder();
@@ -271,6 +272,8 @@ app.MapGet("/v2/invoices/exports/{r}", (string r, HttpRequest rq) =>
     Eksport e;
     lock (S) eksporty.TryGetValue(r, out e);
     if (e == null || e.Nip != t.Nip) return Blad(404, "Nie ma eksportu " + r);
+    // Like KSeF, the package is still being prepared (100) when its status is first asked for.
+    lock (S) if (zapytaneEksporty.Add(r)) return Results.Json(new { status = new { code = 100, description = "Eksport faktur w trakcie" } });
     return Results.Json(new
     {
         status = new { code = 200, description = "Eksport faktur zakończony sukcesem" },

@@ -6,9 +6,9 @@ namespace InKsef2.Tests;
 public class CertyfikatTests(Srodowisko s)
 {
     // Puts a certificate made by the program's own builder into CurrentUser/My and starts a sender using it.
-    string Wyslij(string nipCertyfikatu, int id, string numer)
+    string Wyslij(string nipCertyfikatu, int id, string numer, Ksef.EncryptionMethodEnum typ = Ksef.EncryptionMethodEnum.ECDsa, string nazwa = "Jan Kowalski")
     {
-        var cert = Ksef.GetPersonalCertificate("Jan", "Kowalski", "TINPL", nipCertyfikatu, "Jan Kowalski", Ksef.EncryptionMethodEnum.ECDsa);
+        var cert = Ksef.GetPersonalCertificate("Jan", "Kowalski", "TINPL", nipCertyfikatu, nazwa, typ);
         using var zapisany = X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
         using var magazyn = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         magazyn.Open(OpenFlags.ReadWrite);
@@ -35,6 +35,14 @@ public class CertyfikatTests(Srodowisko s)
         Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 60, "FV 60/J10"));
         Assert.Contains(s.Stan().GetProperty("authentications").EnumerateArray(),
             a => a.GetProperty("method").GetString() == "QualifiedSignature" && a.GetProperty("code").GetInt32() == 200);
+    }
+
+    [Fact]
+    public void PodpisujeKluczemRsaIWystawcaZAmpersandem()
+    {
+        // An RSA key signs with rsa-sha256; an "&" in the issuer name is escaped in the XAdES properties.
+        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 62, "FV 62/J10", Ksef.EncryptionMethodEnum.Rsa));
+        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 63, "FV 63/J10", nazwa: "Kowalski & Syn"));
     }
 
     [Fact]

@@ -94,6 +94,12 @@ public class FakturaTests(Srodowisko s)
         // groupHot=Tak: hotel and gastronomy lines apart, one per VAT rate.
         var w = Wiersze(x).Select(e => (W(e, "P_7"), W(e, "P_11A"), W(e, "P_12"))).ToList();
         Assert.Equal([("usługa hotelowa B", "500.00", "8"), ("usługa gastronomiczna B", "80.00", "8"), ("usługa gastronomiczna A", "60.00", "23")], w);
+        // A correction (dokseth ksef '2', idk) names its original only, not itself.
+        s.Wykonaj(baza, @"INSERT INTO dokseth (id, ksef) VALUES (2, '2');
+INSERT INTO dokument (id, typ, idk, sdow, data, datasp, termin, kod, kwota, brb) VALUES (9, 2, 8, 'HK 9/2026', @dzis, @dzis, @dzis, 1, -200.00, -200.00);
+INSERT INTO obroty (idd, ind_typ, usluga, jm, vat, gastro, cena, ilosc) VALUES (9, 'NOC', 'Nocleg', 'doba', 'B', '0', 200.00, -1);", ("@dzis", DateTime.Today));
+        x = Odpowiedz(Instancja.Ustawienia(s, baza), "SendFaktId|ihotel|D|9");
+        Assert.Equal(["H 8/2026"], x.Descendants().Where(e => e.Name.LocalName == "NrFaKorygowanej").Select(e => e.Value));
     }
 
     [Fact]

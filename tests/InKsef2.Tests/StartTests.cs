@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Text;
+
 namespace InKsef2.Tests;
 
 [Collection("Ksef")]
@@ -19,7 +22,7 @@ public class StartTests(Srodowisko s)
         Assert.True(p.Zakonczony);
         Assert.Contains("Błędny nip lub nip firmy w pliku ini", p.Wyjscie);
         var ini = File.ReadAllText(Path.Combine(p.Folder, "ksef2.ini"));
-        foreach (var klucz in new[] { "[Firma]", "NipFirmy=1234567844", "[Root]", "PORT=(ini)[Root]tokenKsef=10010", "tokenKsef=", "ConnString=", "odciskPalca=", "certyfikat=Nie" })
+        foreach (var klucz in new[] { "[Firma]", "NipFirmy=1234567844", "[Root]", "PORT=(ini)[Root]PORT=10010", "tokenKsef=", "ConnString=", "odciskPalca=", "certyfikat=Nie" })
             Assert.Contains(klucz, ini);
     }
 
@@ -38,5 +41,12 @@ public class StartTests(Srodowisko s)
         using var p = new Instancja(s, Instancja.Ustawienia(s, null));
         Assert.Contains("error|Połączenie zostało zerwane", p.Wyslij("SendFakt|x"));
         Assert.Contains("2ewwrwrr", p.Wyslij("SendFakt|x|x|x"));
+        // Connection 3 waits while connection 4 opens, then answers with its own number.
+        using var trzecie = new TcpClient("127.0.0.1", p.Port);
+        p.Czekaj(() => p.Wyjscie.Contains("3|Ksef.polaczenie"), 10);
+        using var czwarte = new TcpClient("127.0.0.1", p.Port);
+        p.Czekaj(() => p.Wyjscie.Contains("4|Ksef.polaczenie"), 10);
+        trzecie.GetStream().Write(Encoding.GetEncoding(1250).GetBytes("SendFakt|x\r\n"));
+        Assert.StartsWith("3|error|", new StreamReader(trzecie.GetStream(), Encoding.GetEncoding(1250)).ReadToEnd());
     }
 }

@@ -14,6 +14,8 @@ public class WysylkaTests(Srodowisko s)
         var baza = s.NowaBaza("remscan");
         Dane.RemscanD(s, baza, 20, "FV 20/J4");
         Dane.RemscanD(s, baza, 21, "FV 21/J4");
+        // Invoice 20 is dated yesterday: its link carries its own date, not that of the last one sent.
+        s.Wykonaj(baza, "UPDATE dokument SET data=data - INTERVAL 1 DAY WHERE id=20");
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
         var linie = p.Wyslij("SendFaktId|remscan|d|20,21").Split("\r\n").Where(l => l.Contains("OK|")).ToList();
         Assert.Equal(2, linie.Count);
@@ -27,7 +29,7 @@ public class WysylkaTests(Srodowisko s)
             Assert.Equal(pola[3], r["KsefeNumber"]);
             Assert.Equal(0, r["error"]);
             Assert.Contains(numer, (string)r["ksef"]);
-            Assert.Matches($"^{s.KsefUrl}/client-app/invoice/{Srodowisko.NipSprzedawcy}/{DateTime.Today:dd-MM-yyyy}/[A-Za-z0-9_-]{{43}}$", (string)r["ksefrefno"]);
+            Assert.Matches($"^{s.KsefUrl}/client-app/invoice/{Srodowisko.NipSprzedawcy}/{DateTime.Today.AddDays(id == 20 ? -1 : 0):dd-MM-yyyy}/[A-Za-z0-9_-]{{43}}$", (string)r["ksefrefno"]);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String((string)r["ksefx"])[..4]);
             var f = FakturaWKsef(s, pola[3]);
             Assert.Equal("Online", f.GetProperty("invoicingMode").GetString());
@@ -72,7 +74,8 @@ public class WysylkaTests(Srodowisko s)
         Dane.RemscanD(s, baza, 40, "FV 40/TOK");
         var ini = Instancja.Ustawienia(s, baza, token: "20261214-EC-000000|nip-" + Srodowisko.NipSprzedawcy + "|nieznany");
         using var p = new Instancja(s, ini);
-        Assert.Contains("error|", p.Wyslij("SendFaktId|remscan|d|40"));
+        // The answer names the cause that KSeF gave.
+        Assert.Contains("error|997|Błąd autoryzacji KSeF. Status: 450", p.Wyslij("SendFaktId|remscan|d|40"));
         Assert.Equal(0, s.Zapytaj(baza, "select * from ksef").Rows.Count);
     }
 }
