@@ -956,10 +956,10 @@ namespace InKsef2
                     else
                     {
 
-                        string dopis11 = dokument_dopisy["dopis1"].ObjToStringTrim();
-                        if (!dopis11.Puste())
+                        string dopis1 = dokument_dopisy["dopis1"].ObjToStringTrim();
+                        if (!dopis1.Puste())
                         {
-                            faktura.Fa.PrzyczynaKorekty = dopis11;
+                            faktura.Fa.PrzyczynaKorekty = dopis1;
                         }
                         List<FakturaFADaneFaKorygowanej> lista = new();
                         foreach (DataRow r in ds.Tables["dokumentk"].Rows)
@@ -1054,9 +1054,9 @@ namespace InKsef2
                 }
 
                 int nrWiersza = 1; // numer wiersza faktury, liczony jak NrWierszaFa w FaWiersz
-                for (var iii = 0; iii < ds.Tables["obroty"].Rows.Count; iii++)
+                for (var i = 0; i < ds.Tables["obroty"].Rows.Count; i++)
                 {
-                    DataRow r = ds.Tables["obroty"].Rows[iii];
+                    DataRow r = ds.Tables["obroty"].Rows[i];
                     var adnotx = nrWiersza.ToString();
                     if (r["vat"].ToString() != "F" && (!ds.Tables["obroty"].Columns.Contains("korekta") || r["korekta"].ObjToInt(0) != 1)) nrWiersza++;
                     if (r["seria"] != DBNull.Value)
@@ -1240,7 +1240,7 @@ namespace InKsef2
                 }
 
                 List<FakturaFAFaWiersz> wiersz = new();
-                int IIF = 1;//numer wiersza
+                int numerWiersza = 1;
                 for (int i = 0; i < ds.Tables["obroty"].Rows.Count; i++)
                 {
                     var r = ds.Tables["obroty"].Rows[i];
@@ -1260,7 +1260,7 @@ namespace InKsef2
                         {
                             wiersz.Add(new FakturaFAFaWiersz
                             {
-                                NrWierszaFa = (IIF++).ToString(),
+                                NrWierszaFa = (numerWiersza++).ToString(),
                                 P_7 = r["nazw_mat"].ObjToStringTrim()
                             });
                         }
@@ -1287,13 +1287,13 @@ namespace InKsef2
                                     wartnetto = Math.Round(r["rozwart"].ObjToDecimal() + r["warvat"].ObjToDecimal(), 2);
                                 }
                                 // korekta 1 rows are the before-correction state: values are
-                                // negated and IIF is not advanced, so the next row gets the same
+                                // negated and numerWiersza is not advanced, so the next row gets the same
                                 // line number.
                                 if (korekta == 1)//bez wartości narasatająco
                                 {
                                     wiersz.Add(new()
                                     {
-                                        NrWierszaFa = (IIF).ToString(),
+                                        NrWierszaFa = numerWiersza.ToString(),
                                         GTIN = pasek,
                                         P_7 = r["nazw_mat"].ObjToStringTrim(),
                                         Indeks = r["ind_typ"].ToString(),
@@ -1314,7 +1314,7 @@ namespace InKsef2
                                 {
                                     wiersz.Add(new()
                                     {
-                                        NrWierszaFa = (IIF++).ToString(),
+                                        NrWierszaFa = (numerWiersza++).ToString(),
                                         GTIN = pasek,
                                         P_7 = r["nazw_mat"].ObjToStringTrim(),
                                         Indeks = r["ind_typ"].ToString(),
@@ -1337,7 +1337,7 @@ namespace InKsef2
                                 {
                                     wiersz.Add(new()
                                     {
-                                        NrWierszaFa = (IIF).ToString(),
+                                        NrWierszaFa = numerWiersza.ToString(),
                                         GTIN = pasek,
                                         P_7 = r["nazw_mat"].ObjToStringTrim(),
                                         Indeks = r["ind_typ"].ToString(),
@@ -1361,7 +1361,7 @@ namespace InKsef2
                                     wiersz.Add(new()
                                     {
 
-                                        NrWierszaFa = (IIF++).ToString(),
+                                        NrWierszaFa = (numerWiersza++).ToString(),
                                         GTIN = pasek,
                                         P_7 = r["nazw_mat"].ObjToStringTrim(),
                                         Indeks = r["ind_typ"].ToString(),
@@ -2074,43 +2074,43 @@ namespace InKsef2
 
         private TStawkaPodatku LiczVat(string vat)//który vat to % remscan zahardcodowane w tabeli vat w configu
         {
-            TStawkaPodatku v12 = TStawkaPodatku.Item23;
+            TStawkaPodatku stawka = TStawkaPodatku.Item23;
             // vat is a key in the config map whose value is the rate text. Unknown rates fall back
             // to 23% and are logged.
             switch (Ksef.d[vat].Trim())
             {
                 case "23":
-                    v12 = TStawkaPodatku.Item23;
+                    stawka = TStawkaPodatku.Item23;
                     break;
                 case "8":
-                    v12 = TStawkaPodatku.Item8;
+                    stawka = TStawkaPodatku.Item8;
                     break;
                 case "5":
-                    v12 = TStawkaPodatku.Item5;
+                    stawka = TStawkaPodatku.Item5;
                     break;
                 case "0":
-                    v12 = TStawkaPodatku.Item0KR;
+                    stawka = TStawkaPodatku.Item0KR;
                     break;
                 case "0KR":
-                    v12 = TStawkaPodatku.Item0KR;
+                    stawka = TStawkaPodatku.Item0KR;
                     break;
                 case "npI":
-                    v12 = TStawkaPodatku.npI;
+                    stawka = TStawkaPodatku.npI;
                     break;
                 case "npII":
-                    v12 = TStawkaPodatku.npII;
+                    stawka = TStawkaPodatku.npII;
                     break;
                 case "oo":
-                    v12 = TStawkaPodatku.oo;
+                    stawka = TStawkaPodatku.oo;
                     break;
                 case "zw":
-                    v12 = TStawkaPodatku.zw;
+                    stawka = TStawkaPodatku.zw;
                     break;
                 default:
                     Console.WriteLine("błędna stawka vat " + vat + ", " + Ksef.d[vat].ToString());
                     break;
             }
-            return v12;
+            return stawka;
         }
 
         public string ToXML(object dd)

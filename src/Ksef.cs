@@ -265,13 +265,13 @@ namespace InKsef2
                     Value = GetValue(systemCode)
                 }
             };
-            return await OpenOnlineSessionAsyncsenda(request , accessToken);
+            return await SendOpenOnlineSessionAsync(request , accessToken);
         }
-        async Task<OpenOnlineSessionResponse> OpenOnlineSessionAsyncsenda(OpenOnlineSessionRequest reque ,string accessToken)
+        async Task<OpenOnlineSessionResponse> SendOpenOnlineSessionAsync(OpenOnlineSessionRequest request ,string accessToken)
         {
             // Default options keep property names as declared (FormCode, Encryption) and enums as
             // numbers. The response is read case-insensitively with enums accepted as strings.
-            string toserial = JsonSerializer.Serialize(reque);
+            string toserial = JsonSerializer.Serialize(request);
             using var client = new HttpClient();
 
             var requestMessage = new HttpRequestMessage(
@@ -852,10 +852,10 @@ namespace InKsef2
             AuthenticationOperationStatusResponse accessTokenResponse = null;
             try
             {
-                var x = await InitAuthChallenge();
+                var challengeJson = await InitAuthChallenge();
                 // InitAuthChallenge returns an empty string on an HTTP error. Deserialize then
                 // throws JsonException, which ends in the catch below.
-                Challenge = System.Text.Json.JsonSerializer.Deserialize<AuthorisationChallengeResponse>(x);
+                Challenge = System.Text.Json.JsonSerializer.Deserialize<AuthorisationChallengeResponse>(challengeJson);
                 accessTokenResponse =  await LoginTokenKsef();
                 Console.WriteLine("Nip:" + nip);
                 Console.WriteLine("KsefToken: (długość " + (tokenKsef?.Length ?? 0) + ")");
@@ -941,7 +941,7 @@ namespace InKsef2
                         $"Szczegóły: {details}");
                 }
 
-                if (authStatus.Status.Code == 200)
+                if (authStatus.Status.Code == AuthenticationStatusCodeResponse.AuthenticationSuccess)
                 {
                     return; // ← sukces, wychodzimy
                 }
@@ -949,13 +949,13 @@ namespace InKsef2
                 if (!cancellationToken.IsCancellationRequested)
                     await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
 
-            } while (authStatus.Status.Code != 200 &&
+            } while (authStatus.Status.Code != AuthenticationStatusCodeResponse.AuthenticationSuccess &&
                      !cancellationToken.IsCancellationRequested &&
                      (DateTime.UtcNow - startTime) < effectiveTimeout);
 
             // Timeout — nie dostaliśmy tokena w wymaganym czasie
 
-            if (authStatus.Status.Code != 200)
+            if (authStatus.Status.Code != AuthenticationStatusCodeResponse.AuthenticationSuccess)
             {
                 string details = authStatus.Status.Details != null && authStatus.Status.Details.Count > 0
                     ? string.Join(", ", authStatus.Status.Details)

@@ -780,7 +780,7 @@ namespace InKsef2
             return aes;
         }
 
-        public async Task<Ksef.OpenOnlineSessionResponse> OpenOnlineSessionAsync(Ksef.EncryptionData encryptionData, string accessToken, InKsef2.Models.SystemCode systemCode = InKsef2.Models.SystemCode.FA3)
+        public async Task<Ksef.OpenOnlineSessionResponse> OpenOnlineSessionAsync(Ksef.EncryptionData encryptionData, string accessToken, InKsef2.Models.SystemCode systemCode = Ksef.DefaultSystemCode)
         {
            
             var request = new Ksef.OpenOnlineSessionRequest
@@ -798,12 +798,12 @@ namespace InKsef2
                 } 
             };
 
-            return await OpenOnlineSessionAsyncsenda(request, accessToken);
+            return await SendOpenOnlineSessionAsync(request, accessToken);
         }
 
-        private async Task<Ksef.OpenOnlineSessionResponse> OpenOnlineSessionAsyncsenda(Ksef.OpenOnlineSessionRequest reque, string accessToken)
+        private async Task<Ksef.OpenOnlineSessionResponse> SendOpenOnlineSessionAsync(Ksef.OpenOnlineSessionRequest request, string accessToken)
         {
-            var payload = JsonSerializer.Serialize(reque);
+            var payload = JsonSerializer.Serialize(request);
             using (var client = new HttpClient())
             {
                 var httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, Ksef.ksefBaseUrl + "/v2/sessions/online");
@@ -887,8 +887,8 @@ namespace InKsef2
             Ksef.AuthenticationOperationStatusResponse? accessTokenResponse = null;
             try
             {
-                var b11 = await InitAuthChallenge();
-                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(b11);
+                var challengeJson = await InitAuthChallenge();
+                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(challengeJson);
 
                 var cancellationToken = new CancellationToken();
 
@@ -904,7 +904,7 @@ namespace InKsef2
                 String encryptedBytesBase64 = Convert.ToBase64String(EncryptKsefTokenWithRSAUsingPublicKey(bytes));
 
 
-                var aa  = new Ksef.AuthenticationKsefTokenRequest
+                var requestToken = new Ksef.AuthenticationKsefTokenRequest
                 {
                     Challenge = Challenge.Challenge,
                     ContextIdentifier =  new AuthenticationTokenContextIdentifier
@@ -915,7 +915,7 @@ namespace InKsef2
                     EncryptedToken = encryptedBytesBase64,
                     AuthorizationPolicy = null
                 };
-                var submissionResponse = await SubmitKsefTokenAuthRequestAsync(aa);
+                var submissionResponse = await SubmitKsefTokenAuthRequestAsync(requestToken);
                 await WaitForAuthCompletionAsync(submissionResponse, cancellationToken);
                 accessTokenResponse = await GetAccessTokenAsync(submissionResponse.AuthenticationToken.Token);
 
@@ -935,9 +935,9 @@ namespace InKsef2
 
                     using var doc = System.Text.Json.JsonDocument.Parse(payloadJson);
                     var root = doc.RootElement;
-                    var b = root.GetProperty("per");
-                    var cc = JsonSerializer.Deserialize<List<string>>(b.GetString());
-                    await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', cc));
+                    var per = root.GetProperty("per");
+                    var uprawnienia = JsonSerializer.Deserialize<List<string>>(per.GetString());
+                    await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', uprawnienia));
                 }
                 catch {
                     await Polaczenie.Syslog(polac + "Błędny token");
@@ -1012,7 +1012,7 @@ namespace InKsef2
                 }
 
                 // Sprawdzenie czy uzyskano token KSeF
-                if (authStatus.Status.Code == 200 )
+                if (authStatus.Status.Code == Ksef.AuthenticationStatusCodeResponse.AuthenticationSuccess)
                 {
                     return ; // Zwracamy Task.CompletedTask, konsumujący wie że poszło dobrze
                 }
@@ -1023,10 +1023,10 @@ namespace InKsef2
                     await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
                 }
             }
-            while (authStatus.Status.Code != 200 && !cancellationToken.IsCancellationRequested && (DateTime.UtcNow - startTime) < effectiveTimeout);
+            while (authStatus.Status.Code != Ksef.AuthenticationStatusCodeResponse.AuthenticationSuccess && !cancellationToken.IsCancellationRequested && (DateTime.UtcNow - startTime) < effectiveTimeout);
 
             // Obsługa przekroczenia czasu oczekiwania
-            if (authStatus.Status.Code != 200)
+            if (authStatus.Status.Code != Ksef.AuthenticationStatusCodeResponse.AuthenticationSuccess)
             {
                 var reason = authStatus.Status.Details != null && authStatus.Status.Details.Count > 0 ? string.Join(", ", authStatus.Status.Details) : "brak szczegółów";
                 throw new TimeoutException($"Timeout uwierzytelniania: Brak tokena po {effectiveTimeout.TotalSeconds}s. " +
@@ -1101,7 +1101,7 @@ namespace InKsef2
             using (var client = new HttpClient())
             {
                 string url = Ksef.ksefBaseUrl + "/v2/auth/challenge";
-                var cp = new g<Ksef.ContextIdentifier>(new Ksef.ContextIdentifier("onip", Ksef.nip));
+                var cp = new AuthorisationChallengeRequest<Ksef.ContextIdentifier>(new Ksef.ContextIdentifier("onip", Ksef.nip));
                 var json = JsonSerializer.Serialize(cp);
                 StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
@@ -1231,7 +1231,7 @@ namespace InKsef2
                 var wszystkie = new List<InKsef2.Models.InvoiceSummary>();
                 while (true)
                 {
-                    pagedInvoice = await PobierzMetedeneFaktur(typFaktury, pageOffset, 10, 30);
+                    pagedInvoice = await PobierzMetadaneFaktur(typFaktury, pageOffset, 10, 30);
                     wszystkie.AddRange(pagedInvoice.Invoices);
                     if (!pagedInvoice.HasMore)
                     {
@@ -1246,7 +1246,7 @@ namespace InKsef2
             }
             // Normalne wczytanie zakup
 
-            var pagedInvoices = await PobierzMetedeneFaktur( typFaktury, 0, 250, 30); // tylko pierwsza strona o 250 faktur wszystkich z 30 dni  Subject2
+            var pagedInvoices = await PobierzMetadaneFaktur( typFaktury, 0, 250, 30); // tylko pierwsza strona o 250 faktur wszystkich z 30 dni  Subject2
             if (pagedInvoices.Status != null && pagedInvoices.Status.Code != 200)
                 return pagedInvoices;
 
@@ -1411,7 +1411,7 @@ namespace InKsef2
 
             return dr;
         }
-        // Funkcja zwraca xml faktury po podaniu numeru ksef z pkt pobierz  pobierzMetedneFaktur wg dokumentu specyfikacji ksef 2.0
+        // Funkcja zwraca xml faktury po podaniu numeru ksef z pkt pobierz  PobierzMetadaneFaktur wg dokumentu specyfikacji ksef 2.0
         private async Task<string> PobierzFaktureKsef(string ksefNumber = "")
         {
             if (ksefNumber.Puste())
@@ -1466,7 +1466,7 @@ namespace InKsef2
         /// Używa jawnych przedziałów DateRange.From/To (UTC) i metadanych (JSON).
         /// Dokumentacja: 3.5 Wyszukiwanie faktur (POST /invoices/query/metadata)
         /// </summary>
-        private async Task<InKsef2.Models.PagedInvoice> PobierzMetedeneFaktur(int typFaktury,int PageOffset,int PageSize,int DateRangeDays)
+        private async Task<InKsef2.Models.PagedInvoice> PobierzMetadaneFaktur(int typFaktury,int PageOffset,int PageSize,int DateRangeDays)
         {
 
             var a = await GetAuthToken();
@@ -1546,34 +1546,34 @@ namespace InKsef2
             try
             {
                 
-                var b11 = await InitAuthChallenge();
-                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(b11);
+                var challengeJson = await InitAuthChallenge();
+                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(challengeJson);
 
                 var cancellationToken = new CancellationToken();
 
-                string signedXml = PrepareInitSignedXml(Ksef.nip, Challenge.Challenge, Challenge.Timestamp);
+                string unsignedXml = PrepareInitSignedXml(Ksef.nip, Challenge.Challenge, Challenge.Timestamp);
               
                 using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.ReadOnly);
-                    var md5 = Ksef.d["odciskPalca"];
-                    var fc = store.Certificates.Find(X509FindType.FindByThumbprint, md5, false);
+                    var odciskPalca = Ksef.d["odciskPalca"];
+                    var fc = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false);
                     X509Certificate2? cert = null;
                     if (fc.Count > 0)
                     {
-                        cert = store.Certificates.Find(X509FindType.FindByThumbprint, md5, false)[0];
+                        cert = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false)[0];
                         var b = cert.HasPrivateKey;
                         var dd = cert.GetECDsaPrivateKey();
                     }
 
                     Signer signer = new Signer();
 
-                    string signe1dXml = signer.SignXades(signedXml, cert);
+                    string signedXml = signer.SignXades(unsignedXml, cert);
                     await Polaczenie.Syslog(polac + "Certyfikat:" + cert.Subject);
                     await Polaczenie.Syslog($"{polac}Certyfikat ważny: {cert.NotBefore} - {cert.NotAfter}");
                     var parser = new XmlDocument();
                     parser.PreserveWhitespace = true;
-                    parser.LoadXml(signe1dXml);
+                    parser.LoadXml(signedXml);
                     var encoding = new UTF8Encoding(false);
                     byte[] signedXmlBytes = null;
                     using (var ms = new MemoryStream())
@@ -1607,9 +1607,9 @@ namespace InKsef2
 
                         using var doc = System.Text.Json.JsonDocument.Parse(payloadJson);
                         var root = doc.RootElement;
-                        var b = root.GetProperty("per");
-                        var cc = JsonSerializer.Deserialize<List<string>>(b.GetString());
-                        await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', cc));
+                        var per = root.GetProperty("per");
+                        var uprawnienia = JsonSerializer.Deserialize<List<string>>(per.GetString());
+                        await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', uprawnienia));
                     }
                     catch
                     {
@@ -1640,28 +1640,28 @@ namespace InKsef2
             try
             {
 
-                var b11 = await InitAuthChallenge();
-                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(b11);
+                var challengeJson = await InitAuthChallenge();
+                Challenge = JsonSerializer.Deserialize<Ksef.AuthorisationChallengeResponse>(challengeJson);
 
                 var cancellationToken = new CancellationToken();
 
-                string signedXml = PrepareInitSignedXml(Ksef.nip, Challenge.Challenge, Challenge.Timestamp);
+                string unsignedXml = PrepareInitSignedXml(Ksef.nip, Challenge.Challenge, Challenge.Timestamp);
 
                 using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.ReadOnly);
-                    var md5 = "a0547b31469f16a7750a597b0037fb512cc3a22d";
-                    var fc = store.Certificates.Find(X509FindType.FindByThumbprint, md5, false);
+                    var odciskPalca = "a0547b31469f16a7750a597b0037fb512cc3a22d";
+                    var fc = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false);
                     X509Certificate2? cert = null;
                     if (fc.Count > 0)
                     {
-                        cert = store.Certificates.Find(X509FindType.FindByThumbprint, md5, false)[0];
+                        cert = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false)[0];
                         var b = cert.HasPrivateKey;
                         var dd = cert.GetECDsaPrivateKey();
                     }
 
                     var doc = new XmlDocument { PreserveWhitespace = true };
-                    doc.LoadXml(signedXml);
+                    doc.LoadXml(unsignedXml);
 
                     Ksef.Sign(doc, cert);
 
@@ -1693,9 +1693,9 @@ namespace InKsef2
 
                         using var doc2 = System.Text.Json.JsonDocument.Parse(payloadJson);
                         var root = doc2.RootElement;
-                        var b = root.GetProperty("per");
-                        var cc = JsonSerializer.Deserialize<List<string>>(b.GetString());
-                        await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', cc));
+                        var per = root.GetProperty("per");
+                        var uprawnienia = JsonSerializer.Deserialize<List<string>>(per.GetString());
+                        await Polaczenie.Syslog(polac + "Uprawnienia: " + string.Join(',', uprawnienia));
                     }
                     catch
                     {

@@ -6,11 +6,11 @@ using System.Xml;
 
 namespace InKsef2
 {
-    public class g<T>
+    public class AuthorisationChallengeRequest<T>
     {
         public T contextIdentifier { get; set; }
 
-        public g(T contextIdentifier)
+        public AuthorisationChallengeRequest(T contextIdentifier)
         {
             this.contextIdentifier = contextIdentifier;
         }

@@ -12,13 +12,13 @@ namespace InKsef2
         {
             Console.WriteLine("Proc: Lokalne " + DateTime.Now.ToString() + " Lokalne pobieranie");
             const int sotecid = 999;
-            KsefCode2 kd1 = new KsefCode2(999);
+            KsefCode2 kd = new KsefCode2(sotecid);
 
 
             int ch = -5;
             int ct = 1;
 
-            var ffpwz = kd1.PobierzFaktury(1, ch, ct).GetAwaiter().GetResult();
+            var ffpwz = kd.PobierzFaktury(1, ch, ct).GetAwaiter().GetResult();
              
             Console.WriteLine("Proc: Lokalne " + DateTime.Now.ToString() + " " + ffpwz.Status.Description);
             if (ffpwz.Status.Details != null)
@@ -31,7 +31,7 @@ namespace InKsef2
             }
             else
             {
-				Console.WriteLine("Proc: Lokalne " + DateTime.Now.ToString() + sotecid + "error|" + ffpwz.Status.Code + "|" + (ffpwz.Status.Description));
+				Console.WriteLine("Proc: Lokalne " + DateTime.Now.ToString() + sotecid + "error|" + ffpwz.Status.Code + "|" + ffpwz.Status.Description);
 			}
         
     }

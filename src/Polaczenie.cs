@@ -64,12 +64,12 @@ namespace InKsef2
                 if (skom == "GetFakts")
                 {
 					Console.WriteLine(skom);
-					KsefCode2 kd1 = new KsefCode2(polacn);
+					KsefCode2 kd = new KsefCode2(polacn);
 					
 					int ch = StringExtensions.ToInt(listnewitem.Split("|")[2]);
 					int ct = StringExtensions.ToInt(listnewitem.Split("|")[3]);
 
-					var ffpb = kd1.PobierzFaktury(1, ch, ct).GetAwaiter().GetResult();
+					var ffpb = kd.PobierzFaktury(1, ch, ct).GetAwaiter().GetResult();
 
 					st.WriteLine(ffpb.Status.Description);
 					if (ffpb.Status.Details != null)
@@ -98,8 +98,8 @@ namespace InKsef2
 				if (skom == "OffLine" && ss == "o")
 				{
                     Console.WriteLine(polac + skom);
-					KsefCode2 kc3 = new KsefCode2(polacn);
-					var ffpwz = kc3.WyslijFaktureOffLine(s, StringExtensions.ToInt(listnewitem.Split("|")[3])).GetAwaiter().GetResult();
+					KsefCode2 kd = new KsefCode2(polacn);
+					var ffpwz = kd.WyslijFaktureOffLine(s, StringExtensions.ToInt(listnewitem.Split("|")[3])).GetAwaiter().GetResult();
 					if (ffpwz.Status.Code != 200)
 					{
                         st.WriteLine(polac + "error|" + ffpwz.Status.Description);
@@ -134,23 +134,23 @@ namespace InKsef2
 					var ff = kd.WyslijFakture(s, ss, ss2).GetAwaiter().GetResult();
 					string ws;
 					ws = "";
-					foreach (var t22 in ff)
+					foreach (var sessionInvoice in ff)
 					{
-						if (t22.Status != null)
-							if (t22.Status.Details != null)
+						if (sessionInvoice.Status != null)
+							if (sessionInvoice.Status.Details != null)
 							{
-							     ws = ws + string.Join(", ", t22.Status.Details) + "\r\n";
+							     ws = ws + string.Join(", ", sessionInvoice.Status.Details) + "\r\n";
 							}
 
 						try
 						{
-							if (t22.Status.Code == 200)
+							if (sessionInvoice.Status.Code == 200)
 							{
-							     ws = ws + $"{polac}OK| {t22.ReferenceNumber} | {t22.KsefNumber} | {t22.InvoiceNumber}" + "\r\n";
+							     ws = ws + $"{polac}OK| {sessionInvoice.ReferenceNumber} | {sessionInvoice.KsefNumber} | {sessionInvoice.InvoiceNumber}" + "\r\n";
 							}
 							else
 							{
-								ws = ws + $"{polac}error|{t22.Status.Code}|{t22.Status.Description}" + "\r\n";
+								ws = ws + $"{polac}error|{sessionInvoice.Status.Code}|{sessionInvoice.Status.Description}" + "\r\n";
 							}
 						}
 						catch (Exception ex)
@@ -163,9 +163,9 @@ namespace InKsef2
 				if (skom == "GetFakt")
 				{
 					Console.WriteLine(skom);
-					KsefCode2 kd1 = new KsefCode2(polacn);
+					KsefCode2 kd = new KsefCode2(polacn);
 
-					var ffpb = kd1.PobierzFakture(StringExtensions.ToInt(listnewitem.Split("|")[3])).GetAwaiter().GetResult();
+					var ffpb = kd.PobierzFakture(StringExtensions.ToInt(listnewitem.Split("|")[3])).GetAwaiter().GetResult();
 					st.WriteLine(ffpb.Status.Description);
 					if (ffpb.Status.Details != null)
 					{
@@ -209,8 +209,8 @@ namespace InKsef2
         {
             tekst = DateTime.Now.ToString("HH:mm:ss") + "|" + tekst;
             Console.WriteLine(tekst);
-			string AathcurDir = System.IO.Path.GetDirectoryName(AppContext.BaseDirectory)!;
-			var s1 = AathcurDir + "\\kseflog_" + DateTime.Now.ToString("yyyyMM");
+			string pathCurDir = System.IO.Path.GetDirectoryName(AppContext.BaseDirectory)!;
+			var s1 = pathCurDir + "\\kseflog_" + DateTime.Now.ToString("yyyyMM");
 			var s = s1 + "\\ksef" + DateTime.Now.ToString("yyyyMMdd") + ".log";
 
 			if (error)
