@@ -387,17 +387,15 @@ namespace InKsef2
             // try/catch turns that into error 998.
             long AB = Convert.ToInt64(s.Substring(0, 15));
             long CD = Convert.ToInt64(s.Substring(15));
-            // This value is overwritten below and never read.
-            long RESZTA_1 = (AB % 97) * 5 + (CD % 97);
             long RESZTA = (AB % 97);
             // 10^15 mod 97 is the weight that shifts the head's remainder past the 15-digit tail,
             // so (AB mod 97 × WAGA + CD mod 97) mod 97 equals the whole number mod 97.
             long WAGA = (long)(Math.Pow(10, 15) % 97);
             long RESZTA_2 = (CD % 97);
-            RESZTA_1 = (RESZTA * WAGA + RESZTA_2) % 97 % 97;
+            long RESZTA_1 = (RESZTA * WAGA + RESZTA_2) % 97 % 97;
             // Check digits are 98 minus the remainder, left-padded to two digits, for example
             // remainder 95 gives "03".
-            return ((98 - RESZTA_1)).ToString().PadLeft(2, '0');
+            return (98 - RESZTA_1).ToString().PadLeft(2, '0');
         }
 
 
@@ -2107,7 +2105,7 @@ namespace InKsef2
                     stawka = TStawkaPodatku.zw;
                     break;
                 default:
-                    Console.WriteLine("błędna stawka vat " + vat + ", " + Ksef.d[vat].ToString());
+                    Console.WriteLine("błędna stawka vat " + vat + ", " + Ksef.d[vat]);
                     break;
             }
             return stawka;

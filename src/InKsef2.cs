@@ -135,14 +135,12 @@ string lpKeyName, string lpString, string lpFilename);
 
         public static bool SetIniFileString(string iniFile, string category, string key, string svalue)
         {
-            string temp = new String(' ', 1024);
             return WritePrivateProfileString(category, key, svalue, iniFile) > 0;
 
         }
 
         public static string[] GetIniFileKeys(string iniFile, string category)
         {
-            StringBuilder temp = new StringBuilder(1024);
             string returnText = new String(' ', 1024);
             // Passing null as the key asks for all key names in the section, returned separated by
             // '\0'; the 1024-space buffer limits how many names fit.
@@ -170,7 +168,7 @@ string lpKeyName, string lpString, string lpFilename);
         /// The backend is chosen once, when the object is created, from the odbc setting; only the
         /// exact value "Tak" selects ODBC, and any other value selects MySQL.
         /// </summary>
-        public bool odbc = Ksef.d["odbc"]=="Tak"?true:false;
+        public bool odbc = Ksef.d["odbc"] == "Tak";
 
         /// <summary>
         /// The connection is opened in the constructor; if opening fails, OpenConnection returns -1

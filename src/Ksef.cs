@@ -878,7 +878,6 @@ namespace InKsef2
             // Only Challenge.Timestamp goes into the encrypted plaintext, in Unix milliseconds.
             // Token T with timestamp 1234 ms is sent as "T|1234". The challenge string travels in
             // clear in the request.
-            string timestampEncoded = Challenge.Challenge;
             long timestampMs = Challenge.Timestamp.ToUnixTimeMilliseconds();
 
             // Składamy token|timestamp
@@ -1228,15 +1227,13 @@ namespace InKsef2
             Console.WriteLine("Response:");
             Console.WriteLine(responseBody);
 
-            // ❹ Odczytujemy ciało odpowiedzi jako JSON
-            string json = await response.Content.ReadAsStringAsync();
             var options = new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
             };
             options.Converters.Add(new JsonStringEnumConverter());
             // ❺ Deserializujemy JSON do obiektu AuthStatus
-            return JsonSerializer.Deserialize<AuthStatus>(json, options);
+            return JsonSerializer.Deserialize<AuthStatus>(responseBody, options);
         }
         private static async Task<String> GetAuthTokenCert()
         {
@@ -1276,7 +1273,6 @@ namespace InKsef2
             if (certs.Count > 0)
             {
                 certificate = certs[0];
-                var ecdsa = certificate.GetECDsaPrivateKey();
             }
             Sign(xml, certificate);
             return "";

@@ -95,20 +95,6 @@ namespace InKsef2
 
                     response = await clientG.SendAsync(httpRequestMessageG, HttpCompletionOption.ResponseHeadersRead);
                     Models.HttpResponseMessageExtensions.HasBody(response, httpRequestMessage.Method);
-                    var headers = new Dictionary<string, IEnumerable<string>>(StringComparer.OrdinalIgnoreCase);
-
-
-                    foreach (var header in response.Headers)
-                    {
-                        headers[header.Key] = header.Value;
-                    }
-                    if (response.Content != null)
-                    {
-                        foreach (var header in response.Content.Headers)
-                        {
-                            headers[header.Key] = header.Value;
-                        }
-                    }
                     using (var responseStream = await response.Content.ReadAsStreamAsync(CancellationToken.None).ConfigureAwait(continueOnCapturedContext: false))
                     using (var reader = new StreamReader(responseStream, System.Text.Encoding.UTF8))
                     {
@@ -135,11 +121,6 @@ namespace InKsef2
 
                         try
                         {
-                            var inputStream = stream;
-                            var encryptedKeyBytes  = Convert.FromBase64String(encryptionData.EncryptionInfo.EncryptedSymmetricKey);
-
-                            var ivBytes = Convert.FromBase64String(encryptionData.EncryptionInfo.InitializationVector);
-
                             using var aes = Aes.Create();
                             aes.Key = encryptionData.CipherKey;
                             aes.IV = encryptionData.CipherIv;
@@ -148,7 +129,7 @@ namespace InKsef2
 
                             using var sourceStream = new FileStream(part.PartName.Substring(0, part.PartName.Length - 4), FileMode.Create);
 
-                            using var cryptoStream = new CryptoStream(inputStream, aes.CreateDecryptor(), CryptoStreamMode.Read);
+                            using var cryptoStream = new CryptoStream(stream, aes.CreateDecryptor(), CryptoStreamMode.Read);
                             using var ms = new MemoryStream();
 
                             cryptoStream.CopyTo(ms);
@@ -477,10 +458,6 @@ namespace InKsef2
                     foreach (string item in sessionInvoice.Status.Details?.ToArray() ?? [] )
                     {
                         await Polaczenie.Syslog(polac + "*** " + item);
-                        if (sessionInvoice.Status.Code == 440)
-                        {
-                            var s1 = item.Split("KSeF:").ElementAtOrDefault(1)?.Split("została")[0].Trim().Length; ;
-                        }
                     }
 
                 }
@@ -667,7 +644,7 @@ namespace InKsef2
                                         $"{id.ToSql()},{DateTime.Now.ToSql()}," +
                                         $"{link.ToSql0()},{fakturaXmlDoWyslania.ToSql0()},{sendInvoiceResponse.InvoiceHash.ToSql0()},{sendInvoiceResponse.ReferenceNumber.ToSql0()}," +
                                         $"{openSessionResponse.ReferenceNumber.ToSql0()}, {qrcode.ToSql()})";
-                int c = b.WriteLocalNQ(ssqls);
+                b.WriteLocalNQ(ssqls);
             }
         }
 
@@ -678,7 +655,6 @@ namespace InKsef2
             Ksef.FileMetadata invoiceMetadata = GetMetaData(invoice);
             Ksef.FileMetadata encryptedInvoiceMetadata = GetMetaData(encryptedInvoice);
 
-            var invoiceHashBytes = Convert.FromBase64String(invoiceMetadata.HashSHA);
 
 
             var sendInvoiceRequest = new Ksef.SendInvoiceRequest
@@ -724,9 +700,9 @@ namespace InKsef2
                     PropertyNameCaseInsensitive = true
                 };
                 options.Converters.Add(new JsonStringEnumConverter());
-                var openSessionResponse = JsonSerializer.Deserialize<Ksef.SendInvoiceResponse>(json, options);
+                var sendInvoiceResponse = JsonSerializer.Deserialize<Ksef.SendInvoiceResponse>(json, options);
 
-                return openSessionResponse;
+                return sendInvoiceResponse;
             }
         }
 
@@ -894,8 +870,6 @@ namespace InKsef2
 
 
 
-                string challenge = Challenge.Challenge;
-
                 long timestamp = Challenge.Timestamp.ToUnixTimeMilliseconds();
                 var challengetext = $"{Ksef.tokenKsef}|{timestamp}";
                 var bytes = System.Text.Encoding.UTF8.GetBytes(challengetext);
@@ -1059,10 +1033,9 @@ namespace InKsef2
             await Polaczenie.Syslog("Response:");
             await Polaczenie.Syslog(content);
             
-            var json = await response.Content.ReadAsStringAsync();
             JsonSerializerOptions _serializerOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             _serializerOptions.Converters.Add(new JsonStringEnumConverter());
-            var statusResponse = JsonSerializer.Deserialize<AuthStatus>(json, _serializerOptions);
+            var statusResponse = JsonSerializer.Deserialize<AuthStatus>(content, _serializerOptions);
 
             return statusResponse;
         }
@@ -1352,7 +1325,7 @@ namespace InKsef2
                 sql = " insert dokksef (ksef,kod,data,dokument,dowod,datazrodla,kwota,kwotan,nazwa,nip,xml) values (" +
                     invoice.KsefNumber.ToSql() + "," + idKntr.ToSql() + "," + fa.Fa.P_1.ToSql() + "," + fa.Fa.P_2.ToSql() + "," +
                     wzd.ToSql() + "," + fa.Naglowek.DataWytworzeniaFa.ObjToDateTime().ToSql() + "," +
-                    fa.Fa.P_15.ObjToDecimal().ToSql() + "," + (q).ToSql() + "," +
+                    fa.Fa.P_15.ObjToDecimal().ToSql() + "," + q.ToSql() + "," +
                     fa.Podmiot1.DaneIdentyfikacyjne.Nazwa.ToSql() + "," + fa.Podmiot1.DaneIdentyfikacyjne.NIP.ToSql() + "," + fakturaXml.ToSql() + ")";
                 int id0 = b.WriteLocalNQ(sql, true, false);
            
@@ -1361,7 +1334,7 @@ namespace InKsef2
                     $"{fa.Fa.P_13_3.ObjToDecimal().ToSql()},{fa.Fa.P_14_3.ObjToDecimal().ToSql()},{fa.Fa.P_13_4.ObjToDecimal().ToSql()},{fa.Fa.P_14_4.ObjToDecimal().ToSql()}," +
                     $"{fa.Fa.P_13_5.ObjToDecimal().ToSql()},{fa.Fa.P_14_5.ObjToDecimal().ToSql()},{fa.Fa.P_13_6_1.ObjToDecimal().ToSql()},{fa.Fa.P_13_7.ObjToDecimal().ToSql()},{fa.Fa.P_13_10.ObjToDecimal().ToSql()})";
                 
-                var ssd = b.WriteLocalNQ(sql);
+                b.WriteLocalNQ(sql);
                 for (int j = 0; j < fa.Fa.FaWiersz.Count(); j++)
                 {
                     InKsef2.Models.FakturaFAFaWiersz rr = fa.Fa.FaWiersz[j];
@@ -1382,7 +1355,7 @@ namespace InKsef2
                     var d = rr.P_12.ToString();
                     sql = $"insert obrotyksef (idd,NrWierszaFa,UU_ID, P_7,GTIN,P_8A,P_8B,P_9A,P_9B,P_11,P_11A,P_11vat,P_12,ind_typ,nazw_mat,jm,przych) values" +
                         $"({id0.ToSql()},{  rr.NrWierszaFa.ToSql0()},{rr.UU_ID.ToSql0()},{  rr.P_7.ToSql0()},{  rr.GTIN.ToSql0()},{  rr.P_8A.ToSql0()},{  rr.P_8B.ObjToDecimal().ToSql()},{  rr.P_9A.ObjToDecimal().ToSql()},{  rr.P_9B.ObjToDecimal().ToSql()},{  rr.P_11.ObjToDecimal().ToSql()},{  rr.P_11A.ObjToDecimal().ToSql()},{  rr.P_11Vat.ObjToDecimal().ToSql()},{  d.ToSql0()},{  t.ToSql0()},{  m.ToSql0()},{  rr.P_8A.ToSql0()},{  rr.P_8B.ObjToDecimal().ToSql()})";
-                    var j1 = b.WriteLocalNQ(sql);
+                    b.WriteLocalNQ(sql);
                 }
 
                 b.WriteLocalNQ("commit");
@@ -1427,24 +1400,8 @@ namespace InKsef2
                 using var response = await client.SendAsync(httpRequestMessage, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(continueOnCapturedContext: false);
                 Models.HttpResponseMessageExtensions.HasBody(response, httpRequestMessage.Method);
 
-                var headers = new Dictionary<string, IEnumerable<string>>(StringComparer.OrdinalIgnoreCase);
-
-                foreach (var header in response.Headers)
-                {
-                    headers[header.Key] = header.Value;
-                }
-
-                if (response.Content != null)
-                {
-                    foreach (var header in response.Content.Headers)
-                    {
-                        headers[header.Key] = header.Value;
-                    }
-                }
-
                 if (!response.IsSuccessStatusCode)
                 {
-                    var statusCode = response.StatusCode;
                     var reasonPhrase = response.ReasonPhrase;
 
                     return "{\"Status\":{\"Code\":" + (int)response.StatusCode + "," + $"\"Description\":\"{reasonPhrase}\"" + "}}";
@@ -1469,7 +1426,7 @@ namespace InKsef2
         private async Task<InKsef2.Models.PagedInvoice> PobierzMetadaneFaktur(int typFaktury,int PageOffset,int PageSize,int DateRangeDays)
         {
 
-            var a = await GetAuthToken();
+            var token = await GetAuthToken();
 
 
 
@@ -1487,12 +1444,7 @@ namespace InKsef2
 
 
 
-            var b = await QueryInvoiceMetadataAsync(query, a.AccessToken.Token, PageOffset, PageSize);
-
-
-
-
-            return b;
+            return await QueryInvoiceMetadataAsync(query, token.AccessToken.Token, PageOffset, PageSize);
         }
 
         public async Task<InKsef2.Models.PagedInvoice> QueryInvoiceMetadataAsync(
@@ -1562,8 +1514,6 @@ namespace InKsef2
                     if (fc.Count > 0)
                     {
                         cert = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false)[0];
-                        var b = cert.HasPrivateKey;
-                        var dd = cert.GetECDsaPrivateKey();
                     }
 
                     Signer signer = new Signer();
@@ -1656,8 +1606,6 @@ namespace InKsef2
                     if (fc.Count > 0)
                     {
                         cert = store.Certificates.Find(X509FindType.FindByThumbprint, odciskPalca, false)[0];
-                        var b = cert.HasPrivateKey;
-                        var dd = cert.GetECDsaPrivateKey();
                     }
 
                     var doc = new XmlDocument { PreserveWhitespace = true };
@@ -1716,7 +1664,6 @@ namespace InKsef2
         //Preparation of content containing nip number for request authentication by certificate
         private string PrepareInitSignedXml(string nipNumber, string challenge, DateTimeOffset timestamp)
         {
-            string formattedTimestamp = timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             return ($"<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
             $"<AuthTokenRequest xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://ksef.mf.gov.pl/auth/token/2.0\">" +
             $"<Challenge>{challenge}</Challenge>" +
@@ -1729,7 +1676,6 @@ namespace InKsef2
         }
         private string PrepareInitSignedXmlFp(string nipNumber, string challenge, DateTimeOffset timestamp)
         {
-            string formattedTimestamp = timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             return ($"<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
             $"<AuthTokenRequest xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://ksef.mf.gov.pl/auth/token/2.0\">" +
             $"<Challenge>{challenge}</Challenge>" +
@@ -1742,7 +1688,6 @@ namespace InKsef2
         }          //Preparation of content containing pesel number for request authentication by certificate
         private string PrepareInitSignedXmlPesel(string peselNumber, string challenge, DateTimeOffset timestamp)
         {
-            string formattedTimestamp = timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             return ($"<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                     $"<AuthTokenRequest xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://ksef.mf.gov.pl/auth/token/2.0\">" +
                     $"<Challenge>{challenge}</Challenge>" +
