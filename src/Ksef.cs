@@ -1185,12 +1185,12 @@ namespace InKsef2
             client.DefaultRequestHeaders.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json"));
 
-            // 3) Wywołujemy POST na endpoint redeem. Zwykle nie wysyłamy ciała (body).
+            // Wywołujemy POST na endpoint redeem. Zwykle nie wysyłamy ciała (body).
             var response = await client.PostAsync("/v2/auth/token/redeem", null);
             // Unlike the other calls here, a non-success status throws HttpRequestException.
             response.EnsureSuccessStatusCode();
 
-            // 4) Wczytujemy JSON z body i deserializujemy do AuthenticationOperationStatusResponse
+            // Wczytujemy JSON z body i deserializujemy do AuthenticationOperationStatusResponse
             var responseJson = await response.Content.ReadAsStringAsync();
             var options = new JsonSerializerOptions
             {
@@ -1209,16 +1209,16 @@ namespace InKsef2
         {
             using var client = new HttpClient();
             string endpointUrl = ksefBaseUrl+ "/v2/auth/" + referenceNumber;
-            // ❶ Tworzymy żądanie GET z wymaganym nagłówkiem Authorization
+            // Tworzymy żądanie GET z wymaganym nagłówkiem Authorization
             var requestMessage = new HttpRequestMessage(HttpMethod.Get, endpointUrl);
             requestMessage.Headers.Authorization =
                 new AuthenticationHeaderValue("Bearer", token);
 
-            // ❷ Nagłówek Accept: application/json
+            // Nagłówek Accept: application/json
             requestMessage.Headers.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json"));
 
-            // ❸ Wysyłamy żądanie
+            // Wysyłamy żądanie
             HttpResponseMessage response = await client.SendAsync(requestMessage);
 
             // Dodatkowo wyświetlmy status kodu i pełne body:
@@ -1232,7 +1232,7 @@ namespace InKsef2
                 PropertyNameCaseInsensitive = true
             };
             options.Converters.Add(new JsonStringEnumConverter());
-            // ❺ Deserializujemy JSON do obiektu AuthStatus
+            // Deserializujemy JSON do obiektu AuthStatus
             return JsonSerializer.Deserialize<AuthStatus>(responseBody, options);
         }
         private static async Task<String> GetAuthTokenCert()
@@ -1299,7 +1299,7 @@ namespace InKsef2
             // <xades:SignedProperties>. Renaming one without the other breaks the reference.
             string signatureId = "Signature";
             string signedPropertiesId = "SignedProperties";
-            // 3a) Inicjalizacja podpisu
+            // Inicjalizacja podpisu
             var signedXml = new SignedXmlFixed(xmlDocument);
 
             // Wstaw odpowiedni klucz do signing key (RSA jeśli nie null, w przeciwnym razie ECDsa):
@@ -1317,7 +1317,7 @@ namespace InKsef2
             }
 
 
-            // 3d) KeyInfo – certyfikat
+            // KeyInfo – certyfikat
             signedXml.Signature.Id = signatureId;
             AddKeyInfo(signedXml, certificate);
 
@@ -1343,13 +1343,13 @@ namespace InKsef2
             // be found.
             signedXml.AddDataObject(dataObject);
 
-            // 3f) Ustawienie CanonicalizationMethod (Exclusive C14N)
+            // Ustawienie CanonicalizationMethod (Exclusive C14N)
             signedXml.SignedInfo.CanonicalizationMethod = "http://www.w3.org/2001/10/xml-exc-c14n#";
 
-            // 3g) Wykonanie ComputeSignature()
+            // Wykonanie ComputeSignature()
             signedXml.ComputeSignature();
 
-            // 3h) Pobranie gotowego <Signature> i dołączenie go do elementu głównego
+            // Pobranie gotowego <Signature> i dołączenie go do elementu głównego
             XmlElement xmlSigElem = signedXml.GetXml();
             // The signature becomes the last child of the root. The enveloped transform in
             // AddRootReference removes it again before the root digest is checked.
@@ -1614,7 +1614,7 @@ namespace InKsef2
 
                 
 
-                // 2) Spróbuj odczytać JSON z treści
+                // Spróbuj odczytać JSON z treści
                 try
                 {
                     if (response.Content is not null)

@@ -522,11 +522,11 @@ namespace InKsef2
             await Polaczenie.Syslog(polac + "Rozpoczęto oczekiwanie na finalny status faktury id");
             while (true)
             {
-                // --- 3. TIMEOUT ---
+                // --- TIMEOUT ---
                 if (DateTime.UtcNow - start > timeout)
                     throw new TimeoutException("Timeout while waiting for final KSeF invoice status.");
 
-                // --- 4. POBRANIE STATUSU ---
+                // --- POBRANIE STATUSU ---
                 var response = await client.GetAsync(url);
                 var json = await response.Content.ReadAsStringAsync();
                 await Polaczenie.Syslog($"{polac}Odebrano odpowiedź: {response.StatusCode} ");
@@ -551,7 +551,7 @@ namespace InKsef2
                         return status;
                 }
                 catch (Exception ex) { }
-                // --- 5. Odczekiwanie 2 sek. ---
+                // --- Odczekiwanie 2 sek. ---
                 await Task.Delay(pollingInterval.Value);
             }
         }
@@ -667,7 +667,7 @@ namespace InKsef2
                 OfflineMode = offline
             };
 
-            // 2️⃣ Wywołanie /sessions/online z invoicePayload
+            // Wywołanie /sessions/online z invoicePayload
             var sendInvoiceResponse = await SendOnlineSessionInvoiceAsync(sendInvoiceRequest, sessionReferenceNumber, accessToken);
 
             sendInvoiceResponse.InvoiceHash = invoiceMetadata.HashSHA;
@@ -1166,7 +1166,7 @@ namespace InKsef2
             using var qrGenerator = new QRCoder.QRCodeGenerator();
             using var qrData = qrGenerator.CreateQrCode(payloadUrl, QRCoder.QRCodeGenerator.ECCLevel.Default);
 
-            // 1) azjustuj pixelsPerModule do wymaganego rozmiaru - size = modulesCount * pixelsPerModule
+            // azjustuj pixelsPerModule do wymaganego rozmiaru - size = modulesCount * pixelsPerModule
             int modulesCount = qrData.ModuleMatrix.Count; // ile "klocków" w szerokości/wysokości
             int pixelsPerModule = (int)Math.Max(1, Math.Round((double)targetSizeInPx / modulesCount));
             
@@ -1240,7 +1240,7 @@ namespace InKsef2
             await Polaczenie.Syslog($"{polac} Już pobrano: {ds.Tables["ksefcnt"].Rows[0][0].ObjToInt()}");
             await Polaczenie.Syslog($"{polac} Do pobrania: {invoicesCount}");           
             
-            // c) dla każdej faktury z listy po wczytaniu z ksef pobierz treść xml
+            // dla każdej faktury z listy po wczytaniu z ksef pobierz treść xml
             WczytajPaski(ds);
             var ii = 1; // licznik pobranych
             foreach (var invoice in pagedInvoices.Invoices)

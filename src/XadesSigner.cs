@@ -165,7 +165,7 @@ internal class Signer
   </xades:SignedProperties>
 </xades:QualifyingProperties>");
         
-        return output.ChildNodes; // ✅ teraz zwracasz wszystkie ChildNodes
+        return output.ChildNodes;
     }
 
     // odpowiedzialne za przypisanie certyfikatu podpisu cyfrowego do dokumentu
@@ -246,14 +246,14 @@ internal class Signer
 	{
 		int position = 0;
 
-		// ✅ Czytanie sekwencji bezpiecznie
+		// Czytanie sekwencji bezpiecznie
 		if (derSignature[position++] != 0x30)
 			throw new CryptographicException("Nieprawidłowy podpis ECDSA DER.");
 
 		int sequenceLength = ReadDerLength(derSignature, ref position);
 		// Nie sprawdzaj czy sequenceLength == total bytes, to nie musi być dokładne
 
-		// ✅ Czytanie r
+		// Czytanie r
 		if (derSignature[position++] != 0x02)
 			throw new CryptographicException("Brak wartości r.");
 
@@ -262,7 +262,7 @@ internal class Signer
 		var rBytes = rSpan.ToArray();
 		position += rLength;
 
-		// ✅ Czytanie s
+		// Czytanie s
 		if (derSignature[position++] != 0x02)
 			throw new CryptographicException("Brak wartości s.");
 

@@ -32,7 +32,7 @@ public class CertyfikatTests(Srodowisko s)
     [Fact]
     public void WysylaPoUwierzytelnieniuCertyfikatem()
     {
-        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 60, "FV 60/J10"));
+        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 60, "FV 60/12/2026"));
         Assert.Contains(s.Stan().GetProperty("authentications").EnumerateArray(),
             a => a.GetProperty("method").GetString() == "QualifiedSignature" && a.GetProperty("code").GetInt32() == 200);
     }
@@ -41,15 +41,15 @@ public class CertyfikatTests(Srodowisko s)
     public void PodpisujeKluczemRsaIWystawcaZAmpersandem()
     {
         // An RSA key signs with rsa-sha256; an "&" in the issuer name is escaped in the XAdES properties.
-        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 62, "FV 62/J10", Ksef.EncryptionMethodEnum.Rsa));
-        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 63, "FV 63/J10", nazwa: "Kowalski & Syn"));
+        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 62, "FV 62/12/2026", Ksef.EncryptionMethodEnum.Rsa));
+        Assert.Contains("OK|", Wyslij(Srodowisko.NipSprzedawcy, 63, "FV 63/12/2026", nazwa: "Kowalski & Syn"));
     }
 
     [Fact]
     public void CertyfikatInnegoNipuJestOdrzucony()
     {
         var przed = s.Stan().GetProperty("accessTokens").GetInt32();
-        Assert.Contains("error|", Wyslij(Srodowisko.NipNabywcy, 61, "FV 61/J10"));
+        Assert.Contains("error|", Wyslij(Srodowisko.NipNabywcy, 61, "FV 61/12/2026"));
         Assert.Equal(przed, s.Stan().GetProperty("accessTokens").GetInt32());
     }
 }

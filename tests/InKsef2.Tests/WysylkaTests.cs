@@ -12,15 +12,15 @@ public class WysylkaTests(Srodowisko s)
     public void WysylaDwieFakturyWJednejSesji()
     {
         var baza = s.NowaBaza("remscan");
-        Dane.RemscanD(s, baza, 20, "FV 20/J4");
-        Dane.RemscanD(s, baza, 21, "FV 21/J4");
+        Dane.RemscanD(s, baza, 20, "FV 20/12/2026");
+        Dane.RemscanD(s, baza, 21, "FV 21/12/2026");
         // Invoice 20 is dated yesterday: its link carries its own date, not that of the last one sent.
         s.Wykonaj(baza, "UPDATE dokument SET data=data - INTERVAL 1 DAY WHERE id=20");
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
         var linie = p.Wyslij("SendFaktId|remscan|d|20,21").Split("\r\n").Where(l => l.Contains("OK|")).ToList();
         Assert.Equal(2, linie.Count);
         var sesje = new HashSet<string>();
-        foreach (var (linia, id, numer) in linie.Zip(new[] { 20, 21 }, new[] { "FV 20/J4", "FV 21/J4" }).Select(z => (z.First, z.Second, z.Third)))
+        foreach (var (linia, id, numer) in linie.Zip(new[] { 20, 21 }, new[] { "FV 20/12/2026", "FV 21/12/2026" }).Select(z => (z.First, z.Second, z.Third)))
         {
             var pola = linia.Split('|').Select(x => x.Trim()).ToArray();
             Assert.Equal(numer, pola[4]);
@@ -43,7 +43,7 @@ public class WysylkaTests(Srodowisko s)
     public void WysylaFaktureOffline()
     {
         var baza = s.NowaBaza("remscan");
-        Dane.RemscanD(s, baza, 22, "FV 22/J5");
+        Dane.RemscanD(s, baza, 22, "FV 22/12/2026");
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
         Assert.Contains("OK|", p.Wyslij("OffLine|remscan|o|22"));
         var ksefNr = (string)s.Zapytaj(baza, "select KsefeNumber from ksef where idd=22").Rows[0][0];

@@ -3,7 +3,7 @@ namespace InKsef2.Tests;
 [Collection("Ksef")]
 public class ZakupTests(Srodowisko s)
 {
-    // The seller sends invoice `numer` to the buyer `nip` (J4); returns its KSeF number.
+    // The seller sends invoice `numer` to the buyer `nip`; returns its KSeF number.
     string Sprzedaj(string nip, string numer)
     {
         var baza = s.NowaBaza("remscan");
@@ -45,7 +45,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     [Fact]
     public void GetFaktZapisujeFakturyZakupu()
     {
-        string nip = Srodowisko.NipyZakupu[0], numer = "FV 50/J6";
+        string nip = Srodowisko.NipyZakupu[0], numer = "FV 50/12/2026";
         var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
@@ -68,7 +68,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     {
         var baza = s.NowaBaza("remscan");
         var ids = Enumerable.Range(70, 11).ToList();
-        foreach (var id in ids) Dane.RemscanD(s, baza, id, $"FV {id}/J7");
+        foreach (var id in ids) Dane.RemscanD(s, baza, id, $"FV {id}/12/2026");
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza));
         Assert.Equal(11, p.Wyslij("SendFaktId|remscan|d|" + string.Join(",", ids)).Split("OK|").Length - 1);
         // Eleven invoices take two pages of ten; the answer lists them all.
@@ -81,7 +81,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     [Fact]
     public void GetFaktsPobieraEksport()
     {
-        string nip = Srodowisko.NipyZakupu[1], numer = "FV 52/J8";
+        string nip = Srodowisko.NipyZakupu[1], numer = "FV 52/12/2026";
         var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         using var p = new Instancja(s, Instancja.Ustawienia(s, baza, nip));
@@ -93,7 +93,7 @@ INSERT INTO sltowarow (ind_mat, ind_typ, nazw_mat, pasek) VALUES (7, 'IDX-7', 'Å
     [Fact]
     public void AutozakupPobieraSam()
     {
-        string nip = Srodowisko.NipyZakupu[2], numer = "FV 53/J9";
+        string nip = Srodowisko.NipyZakupu[2], numer = "FV 53/12/2026";
         var ksefNr = Sprzedaj(nip, numer);
         var baza = BazaNabywcy();
         var ini = Instancja.Ustawienia(s, baza, nip);
