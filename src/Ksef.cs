@@ -1013,9 +1013,9 @@ namespace InKsef2
             // PublicKey holds the Base64 body of the first certificate from GetCert, without PEM
             // armour. RSA-OAEP with SHA-256 caps plaintext at key bytes minus 66, which is 190
             // bytes for a 2048-bit key, so "token|timestamp" must fit within that.
-            var ss = "-----BEGIN CERTIFICATE-----\n" + PublicKey + "\n-----END CERTIFICATE-----";
-            var ssk = GetRSAPublicPem(ss);
-            rsa.ImportFromPem(ssk.AsSpan());
+            var cert = "-----BEGIN CERTIFICATE-----\n" + PublicKey + "\n-----END CERTIFICATE-----";
+            var pem = GetRSAPublicPem(cert);
+            rsa.ImportFromPem(pem.AsSpan());
 
             return rsa.Encrypt(content, RSAEncryptionPadding.OaepSHA256);
         }
@@ -1115,9 +1115,9 @@ namespace InKsef2
             RSA rsa = RSA.Create();
             GenerateSymmetricKeyEncryptionPem("cer.cer");
 
-            var ss = "-----BEGIN CERTIFICATE-----" + SymmetricKeyEncryptionPem1 + "-----END CERTIFICATE-----";
-            var ssk = GetRSAPublicPem(ss);
-            rsa.ImportFromPem(ssk.AsSpan());
+            var cert = "-----BEGIN CERTIFICATE-----" + SymmetricKeyEncryptionPem1 + "-----END CERTIFICATE-----";
+            var pem = GetRSAPublicPem(cert);
+            rsa.ImportFromPem(pem.AsSpan());
 
             return rsa.Encrypt(content, padding);
         }

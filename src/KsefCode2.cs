@@ -258,9 +258,9 @@ namespace InKsef2
 
                 List<Ksef.SendInvoiceResponse> sendInvoiceResponseList = new List<Ksef.SendInvoiceResponse>();
                 var xmlFaktur = new Dictionary<int, string>(); // treść wysłanej faktury wg id
-                var tsbCnt = idems.Split(',').Select(x => x.ToInt()).ToArray();
+                var ids = idems.Split(',').Select(x => x.ToInt()).ToArray();
                 int ii = 0;
-                foreach (int item in tsbCnt)
+                foreach (int item in ids)
                 {
                     id = item;
                     ii++;
@@ -1316,7 +1316,6 @@ namespace InKsef2
 
                 var q = fa.Fa.P_13_1.ObjToDecimal() + fa.Fa.P_13_2.ObjToDecimal() + fa.Fa.P_13_3.ObjToDecimal() + fa.Fa.P_13_4.ObjToDecimal() + fa.Fa.P_13_5.ObjToDecimal() +
                     fa.Fa.P_13_6_1.ObjToDecimal() + fa.Fa.P_13_7.ObjToDecimal(); ;
-                var q1 = fa.Fa.P_14_1.ObjToDecimal() + fa.Fa.P_14_2.ObjToDecimal() + fa.Fa.P_14_3.ObjToDecimal() + fa.Fa.P_14_4.ObjToDecimal() + fa.Fa.P_14_5.ObjToDecimal();
 
                 var wzd = fa.Fa.WZ == null ? "" : string.Join(',', fa.Fa.WZ);
                 b.WriteLocalNQ("begin");
